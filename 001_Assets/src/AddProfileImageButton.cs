@@ -131,7 +131,7 @@ public class AddProfileImageButton : MonoBehaviour
         if(result.IsSucceeded)
         {
             ImageCropper cropper = (Toolbar.Instance.Push(FullSizeCropper) as ImageCropper);
-            cropper.SetImage(result.Image);
+            cropper.SetImage(result.image);
             cropper.OnImageCropped += HandleOnFullImageCropped;
         }
     }

@@ -175,7 +175,7 @@ public class Toolbar : UIManager
         group.Participants = usersList;
         m_preppedChat = group;
 
-        QueryPair qp = new QueryPair("ChatIdentifier", group.ChatIdentifier, QueryPair.QueryType.EqualTo);
+        QueryPair qp = new QueryPair("ChatIdentifier", group.ChatIdentifier, QueryPair.QueryType.Equals);
         Server.Instance.FindObjectByField(group.ServerClassName, qp, ChatGroupQueryComplete);
     }
 
@@ -239,7 +239,7 @@ public class Toolbar : UIManager
 
     public void RefreshTokens()
     {
-        if(User.Instance != null && User.Instance.UserData != null && User.Instance.State != CloudUser.AccountState.Fresh && User.Instance.UserData.IAP != null)
+        if(User.Instance != null && User.Instance.UserData != null && User.Instance.State != CloudUser.AccountState.Unknown && User.Instance.UserData.IAP != null)
         {
             User.Instance.UserData.IAP.RefreshDataFromServer(PurchaseUpdated);
         }
@@ -363,7 +363,7 @@ public class Toolbar : UIManager
         QueryPair[] matching = new QueryPair[3];
         matching[0] = new QueryPair("Receiver", User.Instance.Profile);
         matching[1] = new QueryPair("Read", false);
-        matching[2] = new QueryPair("Expires", System.DateTime.UtcNow, QueryPair.QueryType.GreaterThanEqualTo);
+        matching[2] = new QueryPair("Expires", System.DateTime.UtcNow, QueryPair.QueryType.GreaterOrEqual);
         Server.Instance.FindObjectByField("SystemMessage", matching, SystemMsgQueryComplete);
     }
 

@@ -220,7 +220,7 @@ public class MiniProfile : MonoBehaviour
 			return;
 		}
 		
-		if(User.Instance.State == CloudUser.AccountState.LoggedIn
+		if(User.Instance.State == CloudUser.AccountState.NotVerified
 		|| User.Instance.State == CloudUser.AccountState.Verified) 
 		{
 			SocketManager.Instance.IsOnline(LinkedProfile.ServerID, IsOnlineCallback);

@@ -84,7 +84,7 @@ public class ProfileImageManager : UIState
             return;
         }
 
-        QueryPair owner = new QueryPair("OwnerProfile", User.Instance.Profile, QueryPair.QueryType.EqualTo);
+        QueryPair owner = new QueryPair("OwnerProfile", User.Instance.Profile, QueryPair.QueryType.Equals);
 
         Server.Instance.FindObjectByField("ProfileImage", owner, QueryComplete);
     }

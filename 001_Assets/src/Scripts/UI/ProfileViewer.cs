@@ -231,7 +231,7 @@ public class ProfileViewer : UIState
 
     private void HandleChatInteraction()
     {
-        if(User.Instance.State != CloudUser.AccountState.LoggedIn)
+        if(!User.Instance.LoggedIn)
         {
             SetCanChat(false, false);
 	        SetCanLike(false);
@@ -393,7 +393,7 @@ public class ProfileViewer : UIState
 
     private void FindUserImages(DIVRCard user)
     {
-        QueryPair[] pair = { new QueryPair("OwnerProfile", user, QueryPair.QueryType.EqualTo) };
+        QueryPair[] pair = { new QueryPair("OwnerProfile", user, QueryPair.QueryType.Equals) };
         Server.Instance.FindObjectByField("ProfileImage", pair, QueryComplete);
     }
 
@@ -630,7 +630,12 @@ public class ProfileViewer : UIState
 
     public void ReportClicked()
     {
-        AndroidDialog.Create(ReportTitle.Text, ReportMessage.Text);
+        AndroidDialog.Create(ReportTitle.Text, ReportMessage.Text).OnComplete += AndroidReportResult;
+    }
+
+    private void AndroidReportResult(AndroidDialogResult result)
+    {
+        ReportConfirmation(result == AndroidDialogResult.YES ? IOSDialogResult.YesButton : IOSDialogResult.NO);
     }
 
     private void ReportConfirmation(IOSDialogResult result)

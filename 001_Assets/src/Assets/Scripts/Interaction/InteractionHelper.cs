@@ -37,7 +37,7 @@ public class InteractionHelper : MonoBehaviour
 										return;
 								}
 						
-								var pair = new QueryPair("OwnerProfile", User.Instance.Profile, QueryPair.QueryType.IsEqual);
+								var pair = new QueryPair("OwnerProfile", User.Instance.Profile, QueryPair.QueryType.Equals);
 								Server.Instance.FindObjectByField("Interaction", pair, QueryComplete);
 						}
 				}

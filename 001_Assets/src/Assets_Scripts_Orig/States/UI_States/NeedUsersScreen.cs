@@ -17,7 +17,7 @@ public class NeedUsersScreen : UIState {
 		
 		m_bottomState = BottomPanelText.GetComponent<LocalizedTextState>();
 		
-		if(User.Instance.State == CloudUser.AccountState.LoggedIn 
+		if(User.Instance.State == CloudUser.AccountState.NotVerified 
 		|| User.Instance.State == CloudUser.AccountState.Verified) 
 		{
 			m_textState = 0;
