@@ -79,8 +79,18 @@ public class SocketManager : MonoBehaviour
 
         if (state == ConnectionState.Connected)
         {
-            m_client.Subscribe(CloudUser.InstanceSDK.PrivateData.PublicData.ServerID);
+            StartCoroutine(SubscribeWhenKnown());
         }
+    }
+
+    // A new account is verified before its card has an id
+    IEnumerator SubscribeWhenKnown()
+    {
+        while (string.IsNullOrEmpty(MyID))
+        {
+            yield return null;
+        }
+        m_client.Subscribe(MyID);
     }
 
     void HandleOnMessage(string channel, string message)

@@ -32,7 +32,8 @@ public class MessageManager : MonoBehaviour
 
     public void FindGroups()
     {
-        if (m_findingGroups || !User.Instance.Verified)
+        // A new account's card has no id at first: "contains nothing" would match every group
+        if (m_findingGroups || !User.Instance.Verified || User.Instance.Profile.ServerID == string.Empty)
         {
             return;
         }
@@ -65,6 +66,7 @@ public class MessageManager : MonoBehaviour
                     {
                         OnChatGroupsLoaded(this, EventArgs.Empty);
                     }
+                    Refresh(); // the new groups' unread messages
                 }
             });
         }

@@ -14,6 +14,7 @@ public class ChatGroup : SyncObject
     public List<MessagePacket> Packets { get; private set; }
 
     private bool m_retrieving = false;
+    private bool m_retrieveAgain = false;
 
     public ChatGroup()
     {
@@ -40,7 +41,7 @@ public class ChatGroup : SyncObject
                 ids.Add(user.ServerID);
             }
             Set("Participants", ids);
-            ids.Sort();
+            ids.Sort((a, b) => string.CompareOrdinal((string)a, (string)b)); // the same order on every device
             Set("ChatIdentifier", string.Join("_", ids));
         }
     }
@@ -52,7 +53,7 @@ public class ChatGroup : SyncObject
     public void LoadAllMessages()
     {
         Packets.Clear();
-        FindMessages(0, OnMessagesLoaded);
+        FindMessages(0, true);
     }
 
     public void RetrieveNewMessages()
@@ -64,13 +65,14 @@ public class ChatGroup : SyncObject
     {
         if (m_retrieving)
         {
+            m_retrieveAgain = true; // a note that came during a query: look again after it
             return;
         }
         long last = Packets.Count > 0 ? Packets[Packets.Count - 1].MessageID : 0;
-        FindMessages(last, OnNewMessage);
+        FindMessages(last, false);
     }
 
-    private void FindMessages(long after, EventHandler handler)
+    private void FindMessages(long after, bool all)
     {
         m_retrieving = true;
         QueryPair[] pairs = { new QueryPair("ChatGroup", this), new QueryPair("MessageID", after, QueryPair.QueryType.Greater) };
@@ -79,7 +81,7 @@ public class ChatGroup : SyncObject
             var loaded = new List<MessagePacket>();
             if (ids.Count == 0)
             {
-                Finish(loaded, after, handler);
+                Finish(loaded, all);
             }
             foreach (string id in ids)
             {
@@ -89,14 +91,15 @@ public class ChatGroup : SyncObject
                     loaded.Add(packet);
                     if (loaded.Count == ids.Count)
                     {
-                        Finish(loaded, after, handler);
+                        Finish(loaded, all);
                     }
                 });
             }
         });
     }
 
-    private void Finish(List<MessagePacket> loaded, long after, EventHandler handler)
+    // All loaded: OnMessagesLoaded once; new ones: OnNewMessage for each packet
+    private void Finish(List<MessagePacket> loaded, bool all)
     {
         m_retrieving = false;
         loaded.Sort((a, b) => a.MessageID.CompareTo(b.MessageID));
@@ -107,18 +110,33 @@ public class ChatGroup : SyncObject
                 continue;
             }
             Packets.Add(packet);
-            if (after > 0 && handler != null)
+            if (!all && OnNewMessage != null)
             {
-                handler(packet, EventArgs.Empty);
+                OnNewMessage(packet, EventArgs.Empty);
             }
         }
-        if (after == 0 && handler != null)
+        if (all && OnMessagesLoaded != null)
         {
-            handler(this, EventArgs.Empty);
+            OnMessagesLoaded(this, EventArgs.Empty);
+        }
+        if (m_retrieveAgain)
+        {
+            m_retrieveAgain = false;
+            RetrieveNewMessages();
         }
     }
 
     public MessagePacket SendMessage(PublicUserData sender, string text)
+    {
+        return Send(sender, text, null);
+    }
+
+    public MessagePacket SendMessage(PublicUserData sender, Texture2D image)
+    {
+        return Send(sender, string.Empty, image);
+    }
+
+    private MessagePacket Send(PublicUserData sender, string text, Texture2D image)
     {
         string other = null;
         foreach (PublicUserData user in Participants)
@@ -137,7 +155,12 @@ public class ChatGroup : SyncObject
         packet.Sender = new CloudObjectReference(sender);
         packet.ChatGroup = new CloudObjectReference(this);
         packet.Message = text;
-        packet.MessageID = DateTime.UtcNow.Ticks;
+        if (image != null)
+        {
+            packet.Image = new CloudFileReference("image", image);
+        }
+        // Milliseconds: a Parse number is a double, so ticks would lose their last digits
+        packet.MessageID = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         Packets.Add(packet);
         packet.Register((obj, failed) =>
         {
@@ -146,16 +169,6 @@ public class ChatGroup : SyncObject
                 SocketManager.Instance.SendNewMessage(other, ServerID);
             }
         });
-        return packet;
-    }
-
-    public MessagePacket SendMessage(PublicUserData sender, Texture2D image)
-    {
-        MessagePacket packet = SendMessage(sender, string.Empty);
-        if (packet != null)
-        {
-            packet.Image = new CloudFileReference("image", image);
-        }
         return packet;
     }
 }
