@@ -176,6 +176,7 @@ public class AddProfileImageButton : MonoBehaviour
         if(ReferencedProfileImage == null)
         {
             ReferencedProfileImage = new ProfileImage();
+            ReferencedProfileImage.Set("OwnerProfile", new CloudObjectReference(User.Instance.Profile)); // the manager and viewer find pictures by it
         }
         if(thumbnail != null)
         {

@@ -89,7 +89,8 @@ namespace Parse
                         {
                             await file.SaveAsync().ConfigureAwait(false);
                         }
-                        var body = ops.ToDictionary(p => p.Key, p => p.Value == SetOp ? ParseClient.Encode(values[p.Key])
+                        // A file without bytes is left out: parse-server on Postgres fails a null for a column it never made
+                        var body = ops.Where(p => !(values[p.Key] is ParseFile f && f.Url == null && !f.HasData)).ToDictionary(p => p.Key, p => p.Value == SetOp ? ParseClient.Encode(values[p.Key])
                             : new Dictionary<string, object> { { "__op", "Increment" }, { "amount", p.Value } });
                         var result = await ParseClient.RequestAsync(ObjectId == null ? HttpMethod.Post : HttpMethod.Put, Path, body).ConfigureAwait(false);
                         ApplyServerData(result, false);
