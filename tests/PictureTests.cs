@@ -24,13 +24,14 @@ public class PictureTests : AppTest
         return texture;
     }
 
-    // A file uploaded as the app does it, as its REST value
+    // A PNG file uploaded as the app uploads one, as its REST value
     private static JsonNode Upload(int width, int height)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, Url + "/files/pic.png") { Content = new ByteArrayContent(new Texture2D(width, height).EncodeToPNG()) };
-        request.Headers.Add("X-Parse-Application-Id", "divr");
+        request.Headers.Add("X-Parse-Application-Id", Environment.GetEnvironmentVariable("PARSE_APP_ID") ?? "divr");
         JsonNode file = JsonNode.Parse(s_http.Send(request).Content.ReadAsStringAsync().Result);
-        return new JsonObject { ["__type"] = "File", ["name"] = (string)file["name"], ["url"] = (string)file["url"] };
+        file["__type"] = "File";
+        return file;
     }
 
     // The new diver's profile editor, found under its welcome popup
@@ -111,5 +112,87 @@ public class PictureTests : AppTest
         manager.DeleteClicked();
         Assert.True(Run(() => Row("ProfileImage", image.ServerID)["objectId"] == null));
         Assert.Null(slot.ReferencedProfileImage);
+    }
+
+    [Fact]
+    public void FailedPickOrCanceledCropUploadsNothing()
+    {
+        StartApp();
+        CreateAccount();
+        ProfileEditor editor = WelcomedEditor();
+        AndroidCamera.instance.NextImagePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+        editor.ChangeProfilePic();
+        var manager = (ProfileImageManager)Scene.Toolbar.CurrentState;
+
+        // The gallery hands back nothing: the manager stays
+        AndroidDialog.Last.Answer(AndroidDialogResult.NO);
+        Assert.Same(manager, Scene.Toolbar.CurrentState);
+
+        // A picture, but its crop canceled: back to the manager, the slot still empty
+        AndroidCamera.instance.NextImagePath = PngFile(30, 40);
+        var slot = manager.PublicPanel.GetChild(0).GetComponent<AddProfileImageButton>();
+        slot.Clicked();
+        AndroidDialog.Last.Answer(AndroidDialogResult.NO);
+        ((ImageCropper)Scene.Toolbar.CurrentState).CancelClicked();
+        Engine.RunFrames(30);
+        Assert.Same(manager, Scene.Toolbar.CurrentState);
+        Assert.Null(slot.ReferencedProfileImage);
+        Assert.Empty(Rows("ProfileImage", new { OwnerProfile = Pointer("PublicUserData", User.Instance.Profile.ServerID) }));
+    }
+
+    [Fact]
+    public void ViewerShowsAnotherDiversThumbnailsAndTheTappedPicture()
+    {
+        StartApp();
+        // Another diver with two pictures (and a presence elsewhere: FindUsers ranks divers by it)
+        string presence = (string)Admin(HttpMethod.Post, "/classes/GeoPresence", new { Current = false })["objectId"];
+        string card = (string)Admin(HttpMethod.Post, "/classes/PublicUserData", new { DisplayName = "Other", Presence = Pointer("GeoPresence", presence) })["objectId"];
+        Func<int, string> picture = w => (string)Admin(HttpMethod.Post, "/classes/ProfileImage", new
+        {
+            Public = true, Thumbnail = Upload(w / 4, w / 3), FullSize = Upload(w, w * 4 / 3), OwnerProfile = Pointer("PublicUserData", card)
+        })["objectId"];
+        string primary = picture(60), other = picture(120);
+        Admin(HttpMethod.Put, "/classes/PublicUserData/" + card, new { ProfilePic = Pointer("ProfileImage", primary) });
+
+        // Loaded as a MiniProfile loads it, then tapped
+        DIVRCard diver = SyncObject.Create<DIVRCard>(card);
+        diver.Init();
+        diver.Register();
+        Assert.True(Run(() => !diver.Syncing && diver.Images.FullSize.URL != string.Empty));
+        Scene.Toolbar.ViewProfile(diver);
+        var viewer = (ProfileViewer)Scene.Toolbar.CurrentState;
+        Assert.True(Run(() => viewer.ThumbnailParent.childCount == 2 && viewer.MainImagePanel.texture != null));
+        Assert.Equal(60, viewer.MainImagePanel.texture.width);
+        RibbonPanel[] ribbons = Enumerable.Range(0, 2).Select(i => viewer.ThumbnailParent.GetChild(i).GetComponent<RibbonPanel>()).ToArray();
+        Assert.Equal(new[] { 15, 30 }, ribbons.Select(r => r.Image.texture.width).OrderBy(w => w));
+
+        ribbons.Single(r => ((ProfileImage)r.ReferencedObject).ServerID == other).Clicked();
+        Assert.True(Run(() => viewer.MainImagePanel.texture.width == 120 && !viewer.IsLoading));
+        Assert.Equal(160, viewer.MainImagePanel.texture.height);
+    }
+
+    [Fact]
+    public void ChatPictureOpensFullScreenAndBackPops()
+    {
+        StartApp();
+        UIState grid = Scene.Toolbar.CurrentState;
+        TextNode node = UnityEngine.Object.Instantiate(Scene.Template<TextNode>());
+        node.transform.SetParent(grid.transform);
+
+        // No picture: nothing opens
+        node.ShowFullScreenImage();
+        Assert.Same(grid, Scene.Toolbar.CurrentState);
+
+        var picture = new Texture2D(40, 30);
+        node.Image = picture;
+        node.ShowFullScreenImage();
+        var viewer = (ImageViewer)Scene.Toolbar.CurrentState;
+        Assert.Same(picture, viewer.ImagePanel.texture);
+        Assert.Equal(40, viewer.ImagePanel.rectTransform.sizeDelta.x);
+        bool closed = false;
+        viewer.OnViewerClosed += (s, e) => closed = true;
+        viewer.BackButtonClicked();
+        Assert.Same(grid, Scene.Toolbar.CurrentState);
+        Assert.True(closed);
     }
 }
