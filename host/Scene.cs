@@ -253,6 +253,11 @@ public class Scene
             Child(login.UsernamePanel.gameObject, "UsernameField", typeof(InputField));
             Child(login.PasswordPanel.gameObject, "PasswordField", typeof(InputField));
         }
+        else if (component is Toolbar)
+        {
+            // The menu is the scene's own object (not a template), so its fields are filled here
+            Fill(((Toolbar)component).SettingsMenuPrefab);
+        }
         else if (component is IAPMenu)
         {
             foreach (string sku in new[] { "tokens_10", "tokens_50" })

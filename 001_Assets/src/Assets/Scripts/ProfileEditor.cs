@@ -137,6 +137,8 @@ public class ProfileEditor : UIState
 		
 		if (User.Instance.NewUser)
 		{
+			yield return null; // after OnUnsupressed ends, so closing the popup doesn't load the user and show it again
+			m_presaving = true;
 			var popup = Toolbar.Instance.ShowAppMessage("Welcome to DIVR!\r\nIt is time to create your profile starting with your picture.");
 			popup.OnClosed += HandleOnClosed;
 		}
