@@ -1,9 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class ProfileTests : AppTest
@@ -28,7 +29,7 @@ public class ProfileTests : AppTest
         Scene.Toolbar.ViewProfile(User.Instance.Profile);
         // an account whose e-mail isn't verified yet gets the verification screen over the viewer
         Assert.IsType<EditAccountWindow>(Scene.Toolbar.CurrentState);
-        return ((System.Collections.Generic.List<UIState>)typeof(UIManager).GetField("m_stack", BindingFlags.Instance | BindingFlags.NonPublic)
+        return ((List<UIState>)typeof(UIManager).GetField("m_stack", BindingFlags.Instance | BindingFlags.NonPublic)
             .GetValue(Scene.Toolbar)).OfType<ProfileViewer>().Single();
     }
 
@@ -113,5 +114,86 @@ public class ProfileTests : AppTest
 
         ProfileViewer viewer = ViewOwnProfile();
         Assert.Equal(new[] { "flag3" }, viewer.FlagParent.GetComponentsInChildren<FlagSetter>().Select(f => f.FlagImage.sprite.name));
+    }
+
+    [Fact]
+    public void SchedulerSavesNextDiveShownByViewer()
+    {
+        NewDiverEditor();
+        Scene.Toolbar.PushScheduler();
+        var scheduler = (SchedulerUI)Scene.Toolbar.CurrentState;
+        DateTime when = DateTime.Now.AddDays(3).Date.AddHours(9).AddMinutes(30);
+        scheduler.SiteField.text = "SS Yongala";
+        scheduler.CityField.text = "Townsville";
+        string day = when.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
+        scheduler.DateField.text = day;
+        scheduler.TimeField.text = "09:30";
+        scheduler.BoatToggle.isOn = true;
+        scheduler.NightToggle.isOn = true;
+        scheduler.TechnicalToggle.isOn = true;
+        scheduler.NotesField.text = "Bring a torch";
+        scheduler.SaveClicked();
+        Assert.IsNotType<SchedulerUI>(Scene.Toolbar.CurrentState);
+
+        string eventId = User.Instance.Profile.NextEvent.ServerID;
+        Assert.True(Run(() => (string)Row("ScheduledEvent", eventId)["Notes"] == "Bring a torch"));
+        Assert.Equal(eventId, (string)Row("PublicUserData", User.Instance.Profile.ServerID)["NextEvent"]["objectId"]);
+        JsonNode evnt = Row("ScheduledEvent", eventId);
+        Assert.Equal("SS Yongala|Townsville|false|true|true|true", string.Join("|", new[] { "SiteName", "CityName", "BeachDive", "BoatDive", "NightDive", "TechnicalDive" }.Select(k => evnt[k].ToString())));
+        Assert.Equal(when.ToUniversalTime(), DateTime.Parse((string)evnt["DiveTime"]["iso"]).ToUniversalTime());
+
+        ProfileViewer viewer = ViewOwnProfile();
+        Assert.True(viewer.ScheduleButton.transform.parent.gameObject.activeSelf);
+        Assert.Equal("SS Yongala|Townsville|" + when.ToLongDateString() + " @ 09:30 A|This is a boat technical dive at night|Bring a torch",
+            string.Join("|", viewer.DiveSite.text, viewer.CityDive.text, viewer.DiveTime.text, viewer.DiveInfo.text, viewer.DiveNotes.text));
+
+        // Opened again, the scheduler shows the saved dive
+        Scene.Toolbar.PushScheduler();
+        scheduler = (SchedulerUI)Scene.Toolbar.CurrentState;
+        Assert.Equal("SS Yongala|" + day + "|09:30|True",
+            string.Join("|", scheduler.SiteField.text, scheduler.DateField.text, scheduler.TimeField.text, scheduler.NightToggle.isOn));
+    }
+
+    [Fact]
+    public void SaveProfileKeepsBirthdayForThisYearAndNoCertNoCodeNoDive()
+    {
+        ProfileEditor editor = NewDiverEditor();
+        editor.DisplayNameField.text = "Newbie";
+        editor.BirthMonth.text = "3";
+        editor.BirthYear.text = DateTime.Now.Year.ToString();
+        editor.MaleToggle.isOn = true;
+        editor.CertificationField.value = 0;
+        editor.CertSliderChanged();
+        Assert.True(Run(() => editor.CertificationLabel.text == "Not certified"));
+        Assert.Equal(173, editor.FlagPanel.CurrentFlag);
+        editor.SaveProfile();
+
+        Assert.True(Run(() => (string)Row("PublicUserData", User.Instance.Profile.ServerID)["DisplayName"] == "Newbie"));
+        JsonNode row = Row("PublicUserData", User.Instance.Profile.ServerID);
+        Assert.Equal("1900-01-01T00:00:00.000Z", (string)row["Birthday"]["iso"]);
+        Assert.Equal(0, (int)row["CertLevel"]);
+        Assert.Empty(AndroidMessage.Open);
+        Assert.False(User.Instance.PrivateData.HasReferral);
+
+        // No age without a birthday; no next dive, so no schedule button
+        ProfileViewer viewer = ViewOwnProfile();
+        Assert.Equal("Male", viewer.AgeGenderField.text);
+        Assert.False(viewer.ScheduleButton.transform.parent.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void ShowMenuPushesTheSceneMenuItself()
+    {
+        StartApp();
+        SettingsMenu menu = Scene.Toolbar.SettingsMenuPrefab;
+        Scene.Toolbar.ShowMenu();
+        Assert.Same(menu, Scene.Toolbar.CurrentState);
+        menu.FeedbackClicked();
+        Assert.IsType<FeedbackScreen>(Scene.Toolbar.CurrentState);
+        Scene.Toolbar.PopToDefault();
+        Engine.RunFrames(30);
+        Assert.True(menu);
+        Scene.Toolbar.ShowMenu();
+        Assert.Same(menu, Scene.Toolbar.CurrentState);
     }
 }
