@@ -14,6 +14,7 @@ Parse.Cloud.define('FindUsers', async request =>
     const here = new Parse.GeoPoint(Number(latitude), Number(longitude));
     const near = new Parse.Query('GeoPresence').equalTo('Current', true).withinMiles('Location', here, 100).limit(1000);
     const presences = await near.find(M);
+    if (presences.length === 0) return [];
     const order = new Map(presences.map((p, i) => [p.id, i]));
     const users = await new Parse.Query('PublicUserData').containedIn('Presence', presences).limit(1000).find(M);
     const rank = u => order.get(u.get('Presence').id);
