@@ -69,6 +69,7 @@ public class Scene
         toolbar.DefaultState = scene.Template<SearchGrid>();
         toolbar.SettingsMenuPrefab = (SettingsMenu)scene.Child(toolbarObject, "SettingsMenu", typeof(SettingsMenu));
         toolbar.SettingsMenuPrefab.DestroyWhenUnreferenced = false;
+        scene.Fill(toolbar.SettingsMenuPrefab);
         scene.Fill(toolbar);
         return scene;
     }
@@ -252,6 +253,9 @@ public class Scene
             var login = (MultiPartLogin)component;
             Child(login.UsernamePanel.gameObject, "UsernameField", typeof(InputField));
             Child(login.PasswordPanel.gameObject, "PasswordField", typeof(InputField));
+            // Only the first panel shows at the start
+            login.UsernamePanel.gameObject.SetActive(false);
+            login.PasswordPanel.gameObject.SetActive(false);
         }
         else if (component is IAPMenu)
         {

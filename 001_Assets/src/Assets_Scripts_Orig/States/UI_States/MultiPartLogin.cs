@@ -99,6 +99,7 @@ public class MultiPartLogin : UIState {
 				{
 					
 					User.Instance.PrivateData.Username = m_usernameField.text;
+					User.Instance.PrivateData.Email = m_usernameField.text;
 					User.Instance.CreateAccount(m_passwordField.text, NewAccountCallback);
 				}
 				break;
