@@ -257,11 +257,6 @@ public class Scene
             login.UsernamePanel.gameObject.SetActive(false);
             login.PasswordPanel.gameObject.SetActive(false);
         }
-        else if (component is Toolbar)
-        {
-            // The menu is the scene's own object (not a template), so its fields are filled here
-            Fill(((Toolbar)component).SettingsMenuPrefab);
-        }
         else if (component is IAPMenu)
         {
             foreach (string sku in new[] { "tokens_10", "tokens_50" })
