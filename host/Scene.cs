@@ -220,6 +220,7 @@ public class Scene
         {
             var viewer = (ProfileViewer)component;
             SetStates(viewer.CertificationText.gameObject, "CertificationText");
+            viewer.CertificationText.GetComponent<LocalizedTextState>().FadeTime = 0; // the viewer adds "~N dives" right after the change
             viewer.ScheduleParent.gameObject.AddComponent<Image>();
             TokenButton(viewer, "Favorite", 1);
         }
