@@ -255,6 +255,7 @@ public class Scene
         }
         else if (component is IAPMenu)
         {
+            ((IAPMenu)component).SalePanel.gameObject.SetActive(false);
             foreach (string sku in new[] { "tokens_10", "tokens_50" })
             {
                 var button = (IAPButton)Child(component.gameObject, sku, typeof(IAPButton));
