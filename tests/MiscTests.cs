@@ -51,8 +51,8 @@ public class MiscTests : AppTest
     {
         StartApp();
         CreateAccount();
-        User.Instance.NewUser = false; // else the editor's welcome popup comes back on every pop
-        Scene.Toolbar.PopToDefault();
+        Assert.True(Run(() => Scene.Toolbar.CurrentState is SystemMessagePopup)); // the editor's welcome
+        Scene.Toolbar.SearchWindowClicked();
         // The grid refreshes when shown again: let that search end, as two searches at once each show a message
         Run(() => false, 2);
     }
@@ -99,7 +99,7 @@ public class MiscTests : AppTest
     }
 
     [Fact]
-    public void SmallPartsDoWhatTheirCodeSays()
+    public void SmallUIPartsRunAsTheEngineRunsThem()
     {
         var password = new GameObject("Password").AddComponent<InputField>();
         password.inputType = InputField.InputType.Password;
@@ -163,11 +163,7 @@ public class MiscTests : AppTest
         shown.text = "hello";
         Engine.Tick();
         Assert.Equal(1, background.GetComponent<CanvasGroup>().alpha);
-    }
 
-    [Fact]
-    public void KeyboardScrollerAndExpanderRunAsTheEngineRunsThem()
-    {
         var input = new GameObject("Input").AddComponent<ExpandingTextInput>();
         input.MainTextField = new GameObject("Main").AddComponent<Text>();
         input.PlaceHolderField = new GameObject("Placeholder").AddComponent<Text>();

@@ -24,8 +24,8 @@ public class TokenTests : AppTest
     private void Ready(int coins)
     {
         CreateAccount();
-        User.Instance.NewUser = false; // else the editor's welcome popup comes back on every pop
-        Scene.Toolbar.PopToDefault();
+        Assert.True(Run(() => Scene.Toolbar.CurrentState is SystemMessagePopup)); // the editor's welcome
+        Scene.Toolbar.SearchWindowClicked();
         SetInventory(new { Coins = coins });
         Scene.Toolbar.Refresh();
         Assert.True(Run(() => Scene.Toolbar.TokenCountText.text == coins.ToString()));
@@ -78,24 +78,27 @@ public class TokenTests : AppTest
     {
         StartApp();
         Ready(1);
-        Scene.Toolbar.StartChat(Diver());
-        Assert.True(Run(() => Scene.Toolbar.CurrentState is ChatWindow));
-        var chat = (ChatWindow)Scene.Toolbar.CurrentState;
+        DIVRCard other = Diver();
 
-        // The app still believes in 1 coin; the back end has none and refuses: the chat stays unsaved
+        // The app still believes in 1 coin; the back end has none and refuses: no favourite
         SetInventory(new { Coins = 0 });
+        Scene.Toolbar.ViewProfile(other);
+        Scene.Toolbar.Pop();
+        var viewer = (ProfileViewer)Scene.Toolbar.CurrentState;
         bool? failed = null;
-        chat.SaveMessageButton.OnPurchaseFinished += (sender, e) => failed = (bool)sender;
-        chat.SaveMessageButton.UseTokenClicked();
+        viewer.GetComponentInChildren<TokenButton>().OnPurchaseFinished += (sender, e) => failed = (bool)sender;
+        viewer.FavoriteClicked();
+        AndroidDialog.Last.Answer(AndroidDialogResult.YES);
         Assert.True(Run(() => failed == true));
-        Engine.RunFrames(10);
+        Assert.Null(InteractionHelper.Instance.LookupInteraction(other));
         Assert.Empty(Receipts());
-        Assert.False((bool)Row("ChatGroup", chat.Group.ServerID)["Saved"]);
-        Assert.True(chat.SaveMessageButton.gameObject.activeSelf);
 
         SetInventory(new { InfiniteCoins = true });
         Scene.Toolbar.Refresh();
         Assert.True(Run(() => User.Instance.UserData.IAP.InfiniteCoins));
+        Scene.Toolbar.StartChat(other);
+        Assert.True(Run(() => Scene.Toolbar.CurrentState is ChatWindow));
+        var chat = (ChatWindow)Scene.Toolbar.CurrentState;
         chat.SaveMessageButton.UseTokenClicked();
         Assert.True(Run(() => Rows("MessagePacket", new { ChatGroup = Pointer("ChatGroup", chat.Group.ServerID), Message = "I saved our chat!" }).Count == 1));
         Assert.True((bool)Row("ChatGroup", chat.Group.ServerID)["Saved"]);

@@ -542,6 +542,10 @@ public class ProfileViewer : UIState
     void HandleOnPurchaseFinished (object sender, EventArgs e)
     {
         IsLoading = false;
+        if((bool)sender)
+        {
+            return; // the back end refused the tokens: no favourite
+        }
         Interaction oldInteraction = InteractionHelper.Instance.LookupInteraction(CurrentProfile);
         if(oldInteraction == null)
         {
