@@ -152,7 +152,7 @@ public class SearchTests : AppTest
         Assert.Equal(dahab.Data.ID, User.Instance.Profile.LastSearch);
         Assert.Same(Grid, Scene.Toolbar.CurrentState);
         Assert.Equal(SearchGrid.SearchType.Global, Grid.CurrentSearch);
-        Assert.True(Run(() => Tiles.Any(t => t && t.LinkedProfile.ServerID == diver)));
+        Assert.True(Run(() => Tiles.Any(t => t && t.LinkedProfile != null && t.LinkedProfile.ServerID == diver)));
     }
 
     [Fact]
