@@ -1,3 +1,4 @@
+using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
@@ -262,6 +263,15 @@ public class AccountTests : AppTest
         {
             Admin(HttpMethod.Delete, "/classes/_Session/" + (string)session["objectId"]);
         }
+        // The back end keeps sessions in a cache for a few seconds
+        string token = ParseUser.CurrentUser.SessionToken;
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            var me = new HttpRequestMessage(HttpMethod.Get, Url + "/users/me");
+            me.Headers.Add("X-Parse-Application-Id", "divr");
+            me.Headers.Add("X-Parse-Session-Token", token);
+            return !new HttpClient().Send(me).IsSuccessStatusCode;
+        }, 20000));
 
         Reopen();
         Assert.True(Run(() => ParseUser.CurrentUser == null && AnonRegistered()));

@@ -32,6 +32,8 @@ public class MessageManager : MonoBehaviour
 
     public void FindGroups()
     {
+        // Chats of an account that logged out are not this user's
+        KnownGroups.RemoveAll(g => !User.Instance.Verified || !g.ChatIdentifier.Contains(User.Instance.Profile.ServerID));
         // A new account's card has no id at first: "contains nothing" would match every group
         if (m_findingGroups || !User.Instance.Verified || User.Instance.Profile.ServerID == string.Empty)
         {
