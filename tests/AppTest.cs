@@ -46,9 +46,14 @@ public abstract class AppTest : IDisposable
         }
         AndroidDialog.Open.Clear();
         AndroidMessage.Open.Clear();
-        // A place of its own for each test, so divers of other tests are not near
-        Latitude = (float)(s_random.NextDouble() * 120 - 60);
-        Longitude = (float)(s_random.NextDouble() * 340 - 170);
+        // A place of its own for each test, with no divers of earlier tests near
+        do
+        {
+            Latitude = (float)(s_random.NextDouble() * 120 - 60);
+            Longitude = (float)(s_random.NextDouble() * 340 - 170);
+        }
+        while (Rows("GeoPresence", new { Location = new Dictionary<string, object> { { "$nearSphere", new { __type = "GeoPoint", latitude = Latitude, longitude = Longitude } },
+            { "$maxDistance", 0.08 } } }).Count > 0);
     }
 
     public void Dispose()

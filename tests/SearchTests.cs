@@ -55,6 +55,8 @@ public class SearchTests : AppTest
     private void ToGrid()
     {
         Assert.True(Run(() => Scene.Toolbar.CurrentState is SystemMessagePopup));
+        // The device reports its position again: the grid drops a list cached before the divers above were made
+        Input.location.SetPosition(Latitude, Longitude);
         Scene.Toolbar.SearchWindowClicked();
     }
 
@@ -159,9 +161,9 @@ public class SearchTests : AppTest
     public void FavouritesAndChatsTabsListTheirDiversAndHiddenOnesStayOut()
     {
         StartApp();
+        string fav = Near(0.01, "Fav"), hidden = Near(0.02, "Hidden"), buddy = Near(0.03, "Buddy");
         string email = CreateAccount();
         string own = User.Instance.Profile.ServerID;
-        string fav = Near(0.01, "Fav"), hidden = Near(0.02, "Hidden"), buddy = Near(0.03, "Buddy");
         ToGrid();
         Assert.True(Run(() => Showing(own, fav, hidden, buddy)));
         Grid.FavoriteSearchClicked();
