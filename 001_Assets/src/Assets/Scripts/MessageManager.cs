@@ -18,6 +18,7 @@ public class MessageManager : MonoBehaviour
     private HashSet<string> m_notified = new HashSet<string>();
     private bool m_findingGroups = false;
     private int m_pendingQueries = 0;
+    private bool m_refreshAgain = false;
 
     void Awake()
     {
@@ -80,6 +81,7 @@ public class MessageManager : MonoBehaviour
         FindGroups();
         if (m_pendingQueries > 0)
         {
+            m_refreshAgain = true; // a message may have come after these queries went out
             return;
         }
 
@@ -125,6 +127,11 @@ public class MessageManager : MonoBehaviour
                     if (newGroups.Count == 0 && OnNoNewMessages != null)
                     {
                         OnNoNewMessages(this, EventArgs.Empty);
+                    }
+                    if (m_refreshAgain)
+                    {
+                        m_refreshAgain = false;
+                        Refresh();
                     }
                 }
             });
