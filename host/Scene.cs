@@ -164,12 +164,9 @@ public class Scene
                 {
                     SetStates(((Component)value).gameObject, field.Name);
                 }
-            }
-            field.SetValue(component, value);
-            if (value is Component && !(typeof(UIState).IsAssignableFrom(type) || field.Name.EndsWith("Prefab") || field.Name.EndsWith("TextNode") || field.Name.EndsWith("Cropper")))
-            {
                 Fill((Component)value);
             }
+            field.SetValue(component, value);
         }
         Dress(component);
     }

@@ -13,16 +13,6 @@ public class AccountTests : AppTest
 {
     private const string Missing = "Please enter your email and password.", BadEmail = "Please use a valid email address.";
 
-    private DIVRLogin LoginScreen(string email, string password)
-    {
-        Scene.Toolbar.PushLogin(false);
-        var login = (DIVRLogin)Scene.Toolbar.CurrentState;
-        login.UsernameField.text = email;
-        login.PasswordField.text = password;
-        login.IsOfAgeToggle.isOn = true;
-        return login;
-    }
-
     private static bool AnonRegistered() => User.Instance.Anonymous != null && !string.IsNullOrEmpty(User.Instance.Anonymous.ServerID) && !User.Instance.Anonymous.Syncing;
 
     private static int LoginCount(string id) => (int?)Row("_User", id)["LoginCount"] ?? 0;

@@ -94,16 +94,29 @@ public abstract class AppTest : IDisposable
     protected string CreateAccount(string email = null, string password = "secret1")
     {
         email = email ?? NewEmail();
+        LoginScreen(email, password).OnDIVRCreateClicked();
+        AndroidDialog.Last.Answer(AndroidDialogResult.YES);
+        Assert.True(Run(() => User.Instance.Verified && User.Instance.Profile.Registered && !User.Instance.Profile.Syncing
+            && User.Instance.UserData.IAP != null && User.Instance.UserData.IAP.ServerID != string.Empty && User.Instance.NewUser));
+        return email;
+    }
+
+    // The login screen pushed and filled in, age ticked
+    protected DIVRLogin LoginScreen(string email, string password)
+    {
         Scene.Toolbar.PushLogin(false);
         var login = (DIVRLogin)Scene.Toolbar.CurrentState;
         login.UsernameField.text = email;
         login.PasswordField.text = password;
         login.IsOfAgeToggle.isOn = true;
-        login.OnDIVRCreateClicked();
-        AndroidDialog.Last.Answer(AndroidDialogResult.YES);
-        Assert.True(Run(() => User.Instance.Verified && User.Instance.Profile.Registered && !User.Instance.Profile.Syncing
-            && User.Instance.UserData.IAP != null && User.Instance.UserData.IAP.ServerID != string.Empty && !User.Instance.NewUser == false));
-        return email;
+        return login;
+    }
+
+    // Logs in through the login screen, back on the grid once verified
+    protected void LogIn(string email)
+    {
+        LoginScreen(email, "secret1").OnLoginClicked();
+        Assert.True(Run(() => User.Instance.Verified && Scene.Toolbar.CurrentState is SearchGrid));
     }
 
     // The back end as an administrator sees it (master key)

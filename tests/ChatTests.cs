@@ -49,12 +49,8 @@ public class ChatTests : AppTest
     private void LogIn(Diver d)
     {
         StartApp();
-        Scene.Toolbar.PushLogin(false);
-        var login = (DIVRLogin)Scene.Toolbar.CurrentState;
-        login.UsernameField.text = d.Email;
-        login.PasswordField.text = "secret1";
-        login.OnLoginClicked();
-        Assert.True(Run(() => User.Instance.Verified && User.Instance.PrivateData.Verified && Scene.Toolbar.CurrentState is SearchGrid));
+        LogIn(d.Email);
+        Assert.True(User.Instance.PrivateData.Verified);
     }
 
     private ChatWindow OpenChat(Diver other)

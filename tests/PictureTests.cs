@@ -92,12 +92,7 @@ public class PictureTests : AppTest
 
         // Logged in again: the editor and the reopened manager load the thumbnail from its URL
         editor.LogoutClicked();
-        Scene.Toolbar.PushLogin(false);
-        var login = (DIVRLogin)Scene.Toolbar.CurrentState;
-        login.UsernameField.text = email;
-        login.PasswordField.text = "secret1";
-        login.OnLoginClicked();
-        Assert.True(Run(() => User.Instance.Verified && Scene.Toolbar.CurrentState is SearchGrid));
+        LogIn(email);
         Scene.Toolbar.EditProfile();
         editor = (ProfileEditor)Scene.Toolbar.CurrentState;
         Assert.True(Run(() => editor.ProfileImageField.texture != null));

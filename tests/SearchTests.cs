@@ -67,12 +67,7 @@ public class SearchTests : AppTest
         Assert.True(Run(() => Scene.Toolbar.CurrentState is SystemMessagePopup)); // the welcome again: no profile saved yet
         Scene.Toolbar.Pop();
         ((ProfileEditor)Scene.Toolbar.CurrentState).LogoutClicked();
-        Scene.Toolbar.PushLogin(false);
-        var login = (DIVRLogin)Scene.Toolbar.CurrentState;
-        login.UsernameField.text = email;
-        login.PasswordField.text = "secret1";
-        login.OnLoginClicked();
-        Assert.True(Run(() => User.Instance.Verified && Scene.Toolbar.CurrentState is SearchGrid));
+        LogIn(email);
     }
 
     [Fact]
