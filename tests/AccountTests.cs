@@ -238,6 +238,7 @@ public class AccountTests : AppTest
         Assert.Empty(Rows("DeleteRequest", new { Reason = reason }));
         window.DeleteClicked();
         Assert.True(Run(() => Rows("DeleteRequest", new { Reason = reason }).Count == 1 && ParseUser.CurrentUser == null));
+        Assert.Equal(id, (string)Rows("DeleteRequest", new { Reason = reason }).Single()["Owner"]["objectId"]);
         Assert.Equal("Success", AndroidMessage.Last.Title);
         Assert.Equal(CloudUser.AccountState.NoAccount, User.Instance.State);
         Assert.IsType<DIVRLogin>(Scene.Toolbar.CurrentState);

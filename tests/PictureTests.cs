@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json.Nodes;
+using Parse;
 using UnityEngine;
 using Xunit;
 
@@ -49,35 +50,48 @@ public class PictureTests : AppTest
         ProfileEditor editor = WelcomedEditor();
         AndroidCamera.instance.NextImagePath = PngFile(300, 400);
 
-        // For a new diver the manager clicks the free slot itself: the source dialog, the camera, two croppers
+        // For a new diver the manager clicks the free slot itself: the source dialog, the camera, two croppers, the upload
         editor.ChangeProfilePic();
         var manager = (ProfileImageManager)Scene.Toolbar.CurrentState;
-        Assert.Equal("Image Source?", AndroidDialog.Last.Message);
-        AndroidDialog.Last.Answer(AndroidDialogResult.YES);
-        var cropper = (ImageCropper)Scene.Toolbar.CurrentState;
-        Assert.Equal(300, cropper.ImageUI.texture.width);
-        cropper.CropImageClicked();
-        Assert.True(Run(() => Scene.Toolbar.CurrentState != cropper));
-        var thumbCropper = (ImageCropper)Scene.Toolbar.CurrentState;
-        Assert.Same(cropper.CroppedImage, thumbCropper.ImageUI.texture);
-        thumbCropper.CropImageClicked();
-        Assert.True(Run(() => Scene.Toolbar.CurrentState == manager));
-
+        Func<int, ProfileImage> crop = index =>
+        {
+            Assert.Equal("Image Source?", AndroidDialog.Last.Message);
+            AndroidDialog.Last.Answer(AndroidDialogResult.YES);
+            var cropper = (ImageCropper)Scene.Toolbar.CurrentState;
+            Assert.Equal(300, cropper.ImageUI.texture.width);
+            cropper.CropImageClicked();
+            Assert.True(Run(() => Scene.Toolbar.CurrentState != cropper));
+            var thumbCropper = (ImageCropper)Scene.Toolbar.CurrentState;
+            Assert.Same(cropper.CroppedImage, thumbCropper.ImageUI.texture);
+            thumbCropper.CropImageClicked();
+            Assert.True(Run(() => Scene.Toolbar.CurrentState == manager));
+            ProfileImage uploaded = manager.PublicPanel.GetChild(index).GetComponent<AddProfileImageButton>().ReferencedProfileImage;
+            Assert.True(Run(() => uploaded.Registered && !uploaded.Syncing && uploaded.ServerID != string.Empty));
+            return uploaded;
+        };
+        ProfileImage image = crop(0);
         var slot = manager.PublicPanel.GetChild(0).GetComponent<AddProfileImageButton>();
-        ProfileImage image = slot.ReferencedProfileImage;
-        Assert.True(Run(() => image.Registered && !image.Syncing && image.ServerID != string.Empty));
         JsonNode row = Row("ProfileImage", image.ServerID);
         Texture2D full = Download(row["FullSize"]), thumb = Download(row["Thumbnail"]);
         Assert.Equal((600, 800, 150, 200), (full.width, full.height, thumb.width, thumb.height));
         Assert.Equal(User.Instance.Profile.ServerID, (string)row["OwnerProfile"]["objectId"]);
 
-        // The locked slot asks for tokens
-        manager.PublicPanel.GetChild(1).GetComponent<AddProfileImageButton>().Clicked();
-        Assert.Equal("Not Enough Tokens", AndroidDialog.Last.Title);
-
-        // The picture's menu: private, public, profile picture
         Func<string> profilePic = () => (string)Row("PublicUserData", User.Instance.Profile.ServerID)["ProfilePic"]["objectId"];
         Assert.NotEqual(image.ServerID, profilePic());
+        // The locked slot asks for tokens; bought with them, it takes a second picture and the inventory keeps it
+        var locked = manager.PublicPanel.GetChild(1).GetComponent<AddProfileImageButton>();
+        locked.Clicked();
+        Assert.Equal("Not Enough Tokens", AndroidDialog.Last.Title);
+        string inventory = User.Instance.UserData.IAP.ServerID;
+        Admin(HttpMethod.Put, "/classes/UserInventory/" + inventory, new { Coins = 5 });
+        Scene.Toolbar.RefreshTokens();
+        Assert.True(Run(() => User.Instance.UserData.IAP.Coins == 5));
+        locked.Clicked();
+        Assert.True(Run(() => AndroidDialog.Last.Message == "Image Source?"));
+        ProfileImage second = crop(1);
+        Assert.Equal((3, 2), ((int)Row("UserInventory", inventory)["Coins"], (int)Row("UserInventory", inventory)["PicSlots"]));
+
+        // The picture's menu: private, public, profile picture
         slot.Clicked();
         Assert.True(manager.PictureMenuPanel.GetBool("Show"));
         manager.MoveToPrivateClicked();
@@ -102,6 +116,13 @@ public class PictureTests : AppTest
         Assert.True(Run(() => slot.ImageField.texture != null && slot.ReferencedProfileImage != null));
         Assert.Equal((string)row["Thumbnail"]["url"], slot.ReferencedProfileImage.Thumbnail.URL);
         Assert.Equal(150, slot.ImageField.texture.width);
+        // Both pictures in free slots, the slot not charged again
+        var secondSlot = manager.PublicPanel.GetChild(1).GetComponent<AddProfileImageButton>();
+        Assert.True(Run(() => secondSlot.ReferencedProfileImage?.ServerID == second.ServerID));
+        Assert.False(slot.Tokens.gameObject.activeSelf || secondSlot.Tokens.gameObject.activeSelf);
+        secondSlot.Clicked();
+        Assert.True(manager.PictureMenuPanel.GetBool("Show"));
+        Assert.Single(Rows("TokenReceipt", new { Item = "PicSlot", Owner = Pointer("_User", ParseUser.CurrentUser.ObjectId) }));
 
         slot.Clicked();
         manager.DeleteClicked();

@@ -1,4 +1,5 @@
-// Stand-in for the DIVR server's cloud code: only what the app relies on (FindUsers, verification codes, token spending).
+// Stand-in for the DIVR server's cloud code: only what the app relies on (FindUsers, verification codes, token spending,
+// delete requests).
 const M = { useMasterKey: true };
 const fail = msg => { throw new Parse.Error(Parse.Error.SCRIPT_FAILED, msg); };
 
@@ -59,8 +60,9 @@ Parse.Cloud.beforeSave('TokenReceipt', async request =>
     {
         if ((inventory.get('Coins') || 0) < cost) fail('Not enough tokens');
         inventory.increment('Coins', -cost);
-        await inventory.save(null, M);
     }
+    if (receipt.get('Item') === 'PicSlot') inventory.set('PicSlots', (inventory.get('PicSlots') || 1) + 1);
+    await inventory.save(null, M);
     receipt.set('Owner', user);
     const group = receipt.get('SavedGroup');
     if (group)
@@ -68,4 +70,9 @@ Parse.Cloud.beforeSave('TokenReceipt', async request =>
         group.set('Saved', true);
         await group.save(null, M);
     }
+});
+
+Parse.Cloud.beforeSave('DeleteRequest', async request =>
+{
+    if (request.user && !request.original) request.object.set('Owner', request.user);
 });
