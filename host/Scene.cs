@@ -13,6 +13,7 @@ using Parse;
 public class Scene
 {
     public const int CertLevels = 6;
+    public const int PrivateSlots = 10;
 
     private static readonly Dictionary<string, string> s_texts = new Dictionary<string, string>
     {
@@ -20,8 +21,8 @@ public class Scene
         { "LoginFailedText", "Your email or password didn't match." },
         { "CreationFailedText", "We couldn't create your account, is the email already used?" },
         { "InvalidEmailText", "Please use a valid email address." },
-        { "ReportTitle", "Report User" },
-        { "ReportMessage", "Report this diver for inappropriate content?" },
+        { "ReportTitle", "Report Diver" },
+        { "ReportMessage", "This diver will be reported for inappropriate content. Hide them as well?" },
         { "HideTitle", "Hide User" },
         { "HideMessage", "Hide this diver? You won't see them again." },
     };
@@ -237,6 +238,15 @@ public class Scene
         else if (component is AddProfileImageButton)
         {
             TokenButton(((AddProfileImageButton)component).Tokens, "PicSlot", 2);
+        }
+        else if (component is ProfileImageManager)
+        {
+            // The slots the scene holds under the private panel, enough for a diver's pictures
+            var manager = (ProfileImageManager)component;
+            for (int i = 0; i < PrivateSlots; i++)
+            {
+                UnityEngine.Object.Instantiate(manager.ImageButtonPrefab).transform.SetParent(manager.PrivatePanel);
+            }
         }
         else if (component is ImageCropper)
         {

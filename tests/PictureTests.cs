@@ -76,22 +76,14 @@ public class PictureTests : AppTest
         Assert.Equal((600, 800, 150, 200), (full.width, full.height, thumb.width, thumb.height));
         Assert.Equal(User.Instance.Profile.ServerID, (string)row["OwnerProfile"]["objectId"]);
 
-        Func<string> profilePic = () => (string)Row("PublicUserData", User.Instance.Profile.ServerID)["ProfilePic"]["objectId"];
-        Assert.NotEqual(image.ServerID, profilePic());
-        // The locked slot asks for tokens; bought with them, it takes a second picture and the inventory keeps it
+        // The locked slot asks for tokens
         var locked = manager.PublicPanel.GetChild(1).GetComponent<AddProfileImageButton>();
         locked.Clicked();
         Assert.Equal("Not Enough Tokens", AndroidDialog.Last.Title);
-        string inventory = User.Instance.UserData.IAP.ServerID;
-        Admin(HttpMethod.Put, "/classes/UserInventory/" + inventory, new { Coins = 5 });
-        Scene.Toolbar.RefreshTokens();
-        Assert.True(Run(() => User.Instance.UserData.IAP.Coins == 5));
-        locked.Clicked();
-        Assert.True(Run(() => AndroidDialog.Last.Message == "Image Source?"));
-        ProfileImage second = crop(1);
-        Assert.Equal((3, 2), ((int)Row("UserInventory", inventory)["Coins"], (int)Row("UserInventory", inventory)["PicSlots"]));
 
         // The picture's menu: private, public, profile picture
+        Func<string> profilePic = () => (string)Row("PublicUserData", User.Instance.Profile.ServerID)["ProfilePic"]["objectId"];
+        Assert.NotEqual(image.ServerID, profilePic());
         slot.Clicked();
         Assert.True(manager.PictureMenuPanel.GetBool("Show"));
         manager.MoveToPrivateClicked();
@@ -102,9 +94,22 @@ public class PictureTests : AppTest
         slot.Clicked();
         manager.SetAsProfilePicClicked();
         Assert.True(Run(() => profilePic() == image.ServerID));
+
+        // Bought with tokens, the slot takes a second picture and the inventory keeps it; that picture made private
+        string inventory = User.Instance.UserData.IAP.ServerID;
+        Admin(HttpMethod.Put, "/classes/UserInventory/" + inventory, new { Coins = 5 });
+        Scene.Toolbar.RefreshTokens();
+        Assert.True(Run(() => User.Instance.UserData.IAP.Coins == 5));
+        locked.Clicked();
+        Assert.True(Run(() => AndroidDialog.Last.Message == "Image Source?"));
+        ProfileImage second = crop(1);
+        Assert.Equal((3, 2), ((int)Row("UserInventory", inventory)["Coins"], (int)Row("UserInventory", inventory)["PicSlots"]));
+        locked.Clicked();
+        manager.MoveToPrivateClicked();
+        Assert.True(Run(() => (bool)Row("ProfileImage", second.ServerID)["Public"] == false));
         manager.DoneClicked();
 
-        // Logged in again: the editor and the reopened manager load the thumbnail from its URL
+        // Logged in again: the editor and the reopened manager load the thumbnails from their URLs, the private one into the private panel
         editor.LogoutClicked();
         LogIn(email);
         Scene.Toolbar.EditProfile();
@@ -112,18 +117,27 @@ public class PictureTests : AppTest
         Assert.True(Run(() => editor.ProfileImageField.texture != null));
         editor.ChangeProfilePic();
         manager = (ProfileImageManager)Scene.Toolbar.CurrentState;
-        slot = manager.PublicPanel.GetChild(0).GetComponent<AddProfileImageButton>();
-        Assert.True(Run(() => slot.ImageField.texture != null && slot.ReferencedProfileImage != null));
+        Func<RectTransform, ProfileImage, AddProfileImageButton> holder = (panel, picture) => panel.GetComponentsInChildren<AddProfileImageButton>()
+            .FirstOrDefault(b => b.ReferencedProfileImage?.ServerID == picture.ServerID && b.ImageField.texture != null);
+        Assert.True(Run(() => holder(manager.PublicPanel, image) != null && holder(manager.PrivatePanel, second) != null));
+        slot = holder(manager.PublicPanel, image);
         Assert.Equal((string)row["Thumbnail"]["url"], slot.ReferencedProfileImage.Thumbnail.URL);
         Assert.Equal(150, slot.ImageField.texture.width);
-        // Both pictures in free slots, the slot not charged again
-        var secondSlot = manager.PublicPanel.GetChild(1).GetComponent<AddProfileImageButton>();
-        Assert.True(Run(() => secondSlot.ReferencedProfileImage?.ServerID == second.ServerID));
-        Assert.False(slot.Tokens.gameObject.activeSelf || secondSlot.Tokens.gameObject.activeSelf);
-        secondSlot.Clicked();
-        Assert.True(manager.PictureMenuPanel.GetBool("Show"));
+        // The private picture's menu, as the scene's private slot opens it: back to public
+        manager.ShowMenuForImage(holder(manager.PrivatePanel, second));
+        manager.MoveToPublicClicked();
+        Assert.True(Run(() => (bool)Row("ProfileImage", second.ServerID)["Public"]));
+        manager.DoneClicked();
+
+        // Reopened once the profile is saved: both pictures in the two free slots, the bought one not charged again
+        Assert.True(Run(() => !User.Instance.Profile.Dirty && !User.Instance.Profile.Syncing));
+        editor.ChangeProfilePic();
+        manager = (ProfileImageManager)Scene.Toolbar.CurrentState;
+        Assert.True(Run(() => holder(manager.PublicPanel, image) != null && holder(manager.PublicPanel, second) != null));
+        Assert.Equal(2, manager.PublicPanel.GetComponentsInChildren<AddProfileImageButton>().Count(b => !b.Tokens.gameObject.activeSelf && b.ReferencedProfileImage != null));
         Assert.Single(Rows("TokenReceipt", new { Item = "PicSlot", Owner = Pointer("_User", ParseUser.CurrentUser.ObjectId) }));
 
+        slot = holder(manager.PublicPanel, image);
         slot.Clicked();
         manager.DeleteClicked();
         Assert.True(Run(() => Row("ProfileImage", image.ServerID)["objectId"] == null));

@@ -1,4 +1,6 @@
+using System;
 using System.Net.Http;
+using System.Text.Json.Nodes;
 using Parse;
 using UnityEngine;
 using Xunit;
@@ -21,6 +23,10 @@ public class StartTests : AppTest
         Assert.Equal(3, ParseConfig.CurrentConfig.Get<int>("AreaUnlockProfiles"));
         Assert.IsType<SearchGrid>(Scene.Toolbar.CurrentState);
         Assert.Same(Scene.Toolbar.DefaultInstance, Scene.Toolbar.CurrentState);
+        // The position, once the device reports it, reaches the AnonUser row and the grid stops asking for it
+        Func<JsonNode> location = () => Row("AnonUser", User.Instance.Anonymous.ServerID)["Location"];
+        Assert.True(Run(() => Math.Abs((double)location()["latitude"] - Latitude) + Math.Abs((double)location()["longitude"] - Longitude) < 1e-4));
+        Assert.False(((SearchGrid)Scene.Toolbar.CurrentState).NoGPSText.activeSelf);
     }
 
     [Fact]

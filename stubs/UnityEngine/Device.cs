@@ -42,19 +42,34 @@ namespace UnityEngine
     public class LocationService
     {
         private bool m_started;
+        private int m_startFrame;
+        private LocationInfo m_position;
 
         public bool isEnabledByUser { get; private set; }
 
-        public LocationInfo lastData { get; private set; }
+        // As on a phone: no position until the service runs
+        public LocationInfo lastData
+        {
+            get { return status == LocationServiceStatus.Running ? m_position : new LocationInfo(); }
+        }
 
+        // Initializing in the frame Start is called, running from the next
         public LocationServiceStatus status
         {
-            get { return !m_started ? LocationServiceStatus.Stopped : isEnabledByUser ? LocationServiceStatus.Running : LocationServiceStatus.Failed; }
+            get
+            {
+                return !m_started ? LocationServiceStatus.Stopped : !isEnabledByUser ? LocationServiceStatus.Failed
+                    : Time.frameCount <= m_startFrame ? LocationServiceStatus.Initializing : LocationServiceStatus.Running;
+            }
         }
 
         public void Start(float desiredAccuracyInMeters = 10f, float updateDistanceInMeters = 10f)
         {
-            m_started = true;
+            if (!m_started)
+            {
+                m_started = true;
+                m_startFrame = Time.frameCount;
+            }
         }
 
         public void Stop()
@@ -65,7 +80,7 @@ namespace UnityEngine
         public void SetPosition(float latitude, float longitude)
         {
             isEnabledByUser = true;
-            lastData = new LocationInfo { latitude = latitude, longitude = longitude, timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 };
+            m_position = new LocationInfo { latitude = latitude, longitude = longitude, timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 };
         }
     }
 
