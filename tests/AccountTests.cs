@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;
@@ -205,8 +207,12 @@ public class AccountTests : AppTest
         string id = ParseUser.CurrentUser.ObjectId;
         string firstCode = Code(email);
         Scene.Toolbar.ShowMenu();
-        ((SettingsMenu)Scene.Toolbar.CurrentState).EditAccountClicked();
-        var window = (EditAccountWindow)Scene.Toolbar.CurrentState;
+        Func<EditAccountWindow> open = () =>
+        {
+            ((SettingsMenu)Scene.Toolbar.CurrentState).EditAccountClicked();
+            return (EditAccountWindow)Scene.Toolbar.CurrentState;
+        };
+        var window = open();
         Assert.Equal(email, window.EmailField.text);
 
         window.EmailField.text = "diver.example.com";
@@ -224,12 +230,31 @@ public class AccountTests : AppTest
         Assert.True(Run(() => !window.IsLoading));
         Assert.Equal("The code you entered wasn't valid.", window.VerifyMessage.text);
         Assert.False(User.Instance.PrivateData.Verified);
+
+        // One Save with the code and a new password: verified, then saved once, back to the menu
         window.VerificationField.text = code;
-        window.Validate();
-        Assert.True(Run(() => User.Instance.PrivateData.Verified));
+        window.PasswordField.text = "secret2";
+        TextWriter console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+        window.Save();
+        Assert.True(Run(() => User.Instance.PrivateData.Verified && Scene.Toolbar.CurrentState is SettingsMenu));
+        Engine.RunFrames(30);
+        Console.SetOut(console);
+        Assert.Single(Regex.Matches(log.ToString(), "PASSWORD CHANGED"));
+        Assert.IsType<SettingsMenu>(Scene.Toolbar.CurrentState);
         Assert.Equal("Code Verified!", window.VerifyMessage.text);
         Assert.True((bool)Row("_User", id)["Verified"]);
 
+        // Resend with another address typed: saved, and the code goes there
+        email = NewEmail();
+        window = open();
+        window.EmailField.text = email;
+        window.ReSendVerifyEmail();
+        Assert.NotEmpty(Code(email));
+        Assert.Equal((email, email), ((string)Row("_User", id)["email"], (string)Row("_User", id)["username"]));
+
+        window = open();
         string reason = "Moving away " + id;
         window.DeleteReason.text = reason;
         window.DeleteClicked();
@@ -242,6 +267,13 @@ public class AccountTests : AppTest
         Assert.Equal("Success", AndroidMessage.Last.Title);
         Assert.Equal(CloudUser.AccountState.NoAccount, User.Instance.State);
         Assert.IsType<DIVRLogin>(Scene.Toolbar.CurrentState);
+
+        // The new address finds the account for a password reset, and logs in with the new password
+        var login = LoginScreen(email, "secret2");
+        login.SendForgotPasswordEmail();
+        Assert.True(Run(() => Mails(email).Any(m => ((string)m["text"]).Contains("request_password_reset?token="))));
+        login.OnLoginClicked();
+        Assert.True(Run(() => User.Instance.Verified && ParseUser.CurrentUser?.ObjectId == id));
     }
 
     [Fact]

@@ -81,10 +81,13 @@ public class EditAccountWindow : UIState {
 			// we need to validate after we save
 			m_needsSave = true;
 			Validate( );
+			return;
 		}
 		if ( EmailField.text != User.Instance.UserData.Email ) {
 			if ( EmailField.text.Contains("@") && EmailField.text.Contains(".") ) { 
 				User.Instance.UserData.Email = EmailField.text;
+				User.Instance.PrivateData.Set( "username", EmailField.text );
+				User.Instance.PrivateData.Dirty = true;
 				ParseUser.CurrentUser.Username = EmailField.text;
 			} else {
 				VerifyMessage.text = "Your new email address isn't valid.";
