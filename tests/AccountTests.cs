@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Parse;
 using UnityEngine;
@@ -252,7 +253,8 @@ public class AccountTests : AppTest
         window.EmailField.text = email;
         window.ReSendVerifyEmail();
         Assert.NotEmpty(Code(email));
-        Assert.Equal((email, email), ((string)Row("_User", id)["email"], (string)Row("_User", id)["username"]));
+        JsonNode user = Row("_User", id);
+        Assert.Equal((email, email), ((string)user["email"], (string)user["username"]));
 
         window = open();
         string reason = "Moving away " + id;

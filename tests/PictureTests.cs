@@ -103,7 +103,8 @@ public class PictureTests : AppTest
         locked.Clicked();
         Assert.True(Run(() => AndroidDialog.Last.Message == "Image Source?"));
         ProfileImage second = crop(1);
-        Assert.Equal((3, 2), ((int)Row("UserInventory", inventory)["Coins"], (int)Row("UserInventory", inventory)["PicSlots"]));
+        JsonNode bought = Row("UserInventory", inventory);
+        Assert.Equal((3, 2), ((int)bought["Coins"], (int)bought["PicSlots"]));
         locked.Clicked();
         manager.MoveToPrivateClicked();
         Assert.True(Run(() => (bool)Row("ProfileImage", second.ServerID)["Public"] == false));

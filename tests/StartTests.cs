@@ -24,8 +24,8 @@ public class StartTests : AppTest
         Assert.IsType<SearchGrid>(Scene.Toolbar.CurrentState);
         Assert.Same(Scene.Toolbar.DefaultInstance, Scene.Toolbar.CurrentState);
         // The position, once the device reports it, reaches the AnonUser row and the grid stops asking for it
-        Func<JsonNode> location = () => Row("AnonUser", User.Instance.Anonymous.ServerID)["Location"];
-        Assert.True(Run(() => Math.Abs((double)location()["latitude"] - Latitude) + Math.Abs((double)location()["longitude"] - Longitude) < 1e-4));
+        Func<JsonNode, bool> here = at => Math.Abs((double)at["latitude"] - Latitude) + Math.Abs((double)at["longitude"] - Longitude) < 1e-4;
+        Assert.True(Run(() => here(Row("AnonUser", User.Instance.Anonymous.ServerID)["Location"])));
         Assert.False(((SearchGrid)Scene.Toolbar.CurrentState).NoGPSText.activeSelf);
     }
 
