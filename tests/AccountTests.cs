@@ -232,20 +232,23 @@ public class AccountTests : AppTest
         Assert.Equal("The code you entered wasn't valid.", window.VerifyMessage.text);
         Assert.False(User.Instance.PrivateData.Verified);
 
-        // One Save with the code and a new password: verified, then saved once, back to the menu
+        // One Save with the code, a new address and a new password: verified, then saved once, back to the menu
         window.VerificationField.text = code;
+        window.EmailField.text = email = NewEmail();
         window.PasswordField.text = "secret2";
         TextWriter console = Console.Out;
         var log = new StringWriter();
         Console.SetOut(log);
         window.Save();
-        Assert.True(Run(() => User.Instance.PrivateData.Verified && Scene.Toolbar.CurrentState is SettingsMenu));
+        Assert.True(Run(() => User.Instance.PrivateData.Verified && Scene.Toolbar.CurrentState is SettingsMenu && !User.Instance.PrivateData.Dirty && !User.Instance.PrivateData.Syncing));
         Engine.RunFrames(30);
         Console.SetOut(console);
         Assert.Single(Regex.Matches(log.ToString(), "PASSWORD CHANGED"));
         Assert.IsType<SettingsMenu>(Scene.Toolbar.CurrentState);
         Assert.Equal("Code Verified!", window.VerifyMessage.text);
-        Assert.True((bool)Row("_User", id)["Verified"]);
+        JsonNode user = Row("_User", id);
+        Assert.Equal((true, email, email), ((bool)user["Verified"], (string)user["email"], (string)user["username"]));
+        Assert.Equal(email, User.Instance.PrivateData.Email);
 
         // Resend with another address typed: saved, and the code goes there
         email = NewEmail();
@@ -253,7 +256,7 @@ public class AccountTests : AppTest
         window.EmailField.text = email;
         window.ReSendVerifyEmail();
         Assert.NotEmpty(Code(email));
-        JsonNode user = Row("_User", id);
+        user = Row("_User", id);
         Assert.Equal((email, email), ((string)user["email"], (string)user["username"]));
 
         window = open();

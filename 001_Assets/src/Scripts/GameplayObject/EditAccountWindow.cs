@@ -152,13 +152,20 @@ public class EditAccountWindow : UIState {
 				VerificationField.text = string.Empty;
 				VerificationField.gameObject.SetActive( false );
 				VerifyButton.gameObject.SetActive( false );
-				Save( );
+				StartCoroutine( SaveAfterRefresh( ) );
 			} else if ( !EmailField.gameObject.activeInHierarchy ) {
 				// we don't need to save the user object so our change is already saved 
 				// and we were technically just verifying our existing email.
 				PopFromStack( );
 			}
 		}
+	}
+
+	IEnumerator SaveAfterRefresh( )
+	{
+		while ( User.Instance.PrivateData.Syncing )
+			yield return null;
+		Save( );
 	}
 
 	public void DeleteClicked( )
