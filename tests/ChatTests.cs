@@ -70,7 +70,7 @@ public class ChatTests : AppTest
         return window;
     }
 
-    private string PostFromOther(Diver other, string groupId, string text)
+    private string PostFromOther(Diver other, string groupId, string text, bool note = true)
     {
         string id = (string)Admin(HttpMethod.Post, "/classes/MessagePacket", new
         {
@@ -80,7 +80,10 @@ public class ChatTests : AppTest
             Read = false,
             MessageID = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         })["objectId"];
-        other.Messenger.Send(User.Instance.Profile.ServerID, groupId);
+        if (note)
+        {
+            other.Messenger.Send(User.Instance.Profile.ServerID, groupId);
+        }
         return id;
     }
 
@@ -127,6 +130,14 @@ public class ChatTests : AppTest
         other.Messenger.Send(me, "READ;" + packet.ServerID);
         Assert.True(Run(() => mine.MessageStatus.text == "READ"));
         Assert.All(Scene.Toolbar.MessageManager.KnownGroups, g => Assert.Contains(me, g.ChatIdentifier));
+
+        // The other writes, its note is lost, I answer: my message is newer, theirs still comes with the refresh
+        PostFromOther(other, window.Group.ServerID, "Going at nine", false);
+        window.UserText.text = "See you there";
+        window.SubmitText();
+        Scene.Toolbar.Refresh();
+        Assert.True(Run(() => Nodes(window).Any(n => n.TextField.text == "Going at nine")));
+        Assert.Single(Nodes(window), n => n.TextField.text == "See you there");
     }
 
     [Fact]
@@ -187,6 +198,7 @@ public class ChatTests : AppTest
         Assert.Equal(40, sender.Image.width);
         sender.ConfirmSend();
         Assert.Same(window, Scene.Toolbar.CurrentState);
+        Assert.Equal(260, window.Padding); // 90 more for the ad, once
         MessagePacket packet = window.Group.Packets.Single();
         Assert.True(Run(() => !packet.Syncing && packet.Registered));
         string url = (string)Row("MessagePacket", packet.ServerID)["Image"]["url"];

@@ -218,5 +218,9 @@ public class MiscTests : AppTest
         Engine.RunFrames(2);
         // 4 cells, 2 a row: 2 rows of 100, the padding and a spacing for each cell
         Assert.Equal(260, ((RectTransform)expander.transform).sizeDelta.y);
+        new GameObject("Cell4").transform.SetParent(expander.transform);
+        Engine.RunFrames(2);
+        // a fifth cell starts a third row
+        Assert.Equal(370, ((RectTransform)expander.transform).sizeDelta.y);
     }
 }

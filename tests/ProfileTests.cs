@@ -175,6 +175,17 @@ public class ProfileTests : AppTest
         Assert.Empty(AndroidMessage.Open);
         Assert.False(User.Instance.PrivateData.HasReferral);
 
+        // A month past 12 leaves the birthday out; the rest is saved
+        Scene.Toolbar.EditProfile();
+        editor = (ProfileEditor)Scene.Toolbar.CurrentState;
+        Assert.True(Run(() => editor.DisplayNameField.text == "Newbie"));
+        editor.BirthMonth.text = "13";
+        editor.BirthYear.text = "1990";
+        editor.HeadlineText.text = "Shore dives";
+        editor.SaveProfile();
+        Assert.True(Run(() => (string)Row("PublicUserData", User.Instance.Profile.ServerID)["Headline"] == "Shore dives"));
+        Assert.Equal("1900-01-01T00:00:00.000Z", (string)Row("PublicUserData", User.Instance.Profile.ServerID)["Birthday"]["iso"]);
+
         // No age without a birthday; no next dive, so no schedule button
         ProfileViewer viewer = ViewOwnProfile();
         Assert.Equal("Male", viewer.AgeGenderField.text);

@@ -96,6 +96,12 @@ public class TokenTests : AppTest
         SetInventory(new { InfiniteCoins = true });
         Scene.Toolbar.Refresh();
         Assert.True(Run(() => User.Instance.UserData.IAP.InfiniteCoins));
+
+        // Asked again after the refusal, the favourite is made once and stays on
+        viewer.FavoriteClicked();
+        AndroidDialog.Last.Answer(AndroidDialogResult.YES);
+        Assert.True(Run(() => Rows("Interaction", new { OtherProfile = Pointer("PublicUserData", other.ServerID), Favorite = true }).Count == 1));
+        Assert.True(InteractionHelper.Instance.LookupInteraction(other).Favorite);
         Scene.Toolbar.StartChat(other);
         Assert.True(Run(() => Scene.Toolbar.CurrentState is ChatWindow));
         var chat = (ChatWindow)Scene.Toolbar.CurrentState;

@@ -8,7 +8,6 @@ public enum AndroidDialogResult
     YES,
     NO,
     REMIND,
-    OK = YES // the positive button: the code checks OK in one place and YES elsewhere
 }
 
 public enum IOSDialogResult

@@ -50,7 +50,8 @@ public class AppTextNode : TextNode
 				{
 					profile.Thumbnail.Request();
 				}
-				while (profile.Thumbnail.Status != CloudFileReference.FileStatus.Loading)
+				while (profile.Thumbnail.Status != CloudFileReference.FileStatus.Completed
+					&& profile.Thumbnail.URL != string.Empty)
 				{
 					yield return null;
 				}

@@ -123,7 +123,7 @@ public class ProfileEditor : UIState
 				user.Images.Thumbnail.Request();
 			}
 
-			while (user.Images.Thumbnail.Status != CloudFileReference.FileStatus.Loading)
+			while (user.Images.Thumbnail.Status != CloudFileReference.FileStatus.Completed)
 			{
 				yield return null;
 			}
@@ -177,7 +177,11 @@ public class ProfileEditor : UIState
 				{
 					BirthDay.text = "01";
 				}
-				user.Birthday = DateTime.Parse(BirthMonth.text+"/"+BirthDay.text+"/"+BirthYear.text, CultureInfo.InvariantCulture);
+				DateTime birthday;
+				if (DateTime.TryParse(BirthMonth.text+"/"+BirthDay.text+"/"+BirthYear.text, CultureInfo.InvariantCulture, DateTimeStyles.None, out birthday))
+				{
+					user.Birthday = birthday;
+				}
 			}
 		}
 		if (DiveCountField.text == string.Empty)

@@ -15,6 +15,7 @@ public class ChatGroup : SyncObject
 
     private bool m_retrieving = false;
     private bool m_retrieveAgain = false;
+    private long m_lastRetrieved = 0; // newest MessageID from the server: a message sent here may be newer than one not yet fetched
 
     public ChatGroup()
     {
@@ -68,8 +69,7 @@ public class ChatGroup : SyncObject
             m_retrieveAgain = true; // a note that came during a query: look again after it
             return;
         }
-        long last = Packets.Count > 0 ? Packets[Packets.Count - 1].MessageID : 0;
-        FindMessages(last, false);
+        FindMessages(m_lastRetrieved, false);
     }
 
     private void FindMessages(long after, bool all)
@@ -105,6 +105,7 @@ public class ChatGroup : SyncObject
         loaded.Sort((a, b) => a.MessageID.CompareTo(b.MessageID));
         foreach (MessagePacket packet in loaded)
         {
+            m_lastRetrieved = Math.Max(m_lastRetrieved, packet.MessageID);
             if (Packets.Exists(p => p.ServerID == packet.ServerID))
             {
                 continue;

@@ -16,6 +16,7 @@ public class ChatWindow : UIState {
 	private ExpandingTextInput m_expandableInput;
 	private ChatGroup m_group = null;
 	private SortedList<long, TextNode> m_nodeList = new SortedList<long, TextNode>( );
+	private bool m_adPadding = false;
 
 	public float 			Padding = 170;
 	
@@ -58,8 +59,10 @@ public class ChatWindow : UIState {
 
 		if (BelmelorAdManager.Instance.AdFree)
 			MainPanel.anchoredPosition = new Vector2(MainPanel.anchoredPosition.x, 0.0f);
-		else
+		else if ( !m_adPadding ) {
+			m_adPadding = true;
 			Padding += 90.0f;
+		}
 
 	}
 
@@ -298,7 +301,7 @@ public class ChatWindow : UIState {
 			}
 			m_group = value;
 
-			if ( m_group.Saved ) {
+			if ( m_group != null && m_group.Saved ) {
 				SaveMessageButton.gameObject.SetActive( false );
 			} else {
 				SaveMessageButton.SavedGroup = value;

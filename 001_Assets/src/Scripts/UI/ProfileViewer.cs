@@ -534,6 +534,7 @@ public class ProfileViewer : UIState
         if(tokenButton)
         {
             FavoriteImage.color = FavoriteOnColor;
+            tokenButton.OnPurchaseFinished -= HandleOnPurchaseFinished;
             tokenButton.OnPurchaseFinished += HandleOnPurchaseFinished;
             tokenButton.UseTokenClicked();
         }
@@ -597,7 +598,7 @@ public class ProfileViewer : UIState
 
     private void AndroidHideResult(AndroidDialogResult result)
     {
-        if(result == AndroidDialogResult.OK)
+        if(result == AndroidDialogResult.YES)
         {
             DoHide();
             PopFromStack();

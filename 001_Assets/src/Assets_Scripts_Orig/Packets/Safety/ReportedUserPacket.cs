@@ -16,7 +16,7 @@ public class ReportedUserPacket : SyncObject {
 	{
 		get 
 		{
-			return (CloudObjectReference)Get("Reporter", new DIVRCard());
+			return (CloudObjectReference)Get("Reporter", new CloudObjectReference());
 		}
 	
 		set 
@@ -29,7 +29,7 @@ public class ReportedUserPacket : SyncObject {
 	{
 		get 
 		{
-			return (CloudObjectReference)Get("OffendingUser", new DIVRCard());
+			return (CloudObjectReference)Get("OffendingUser", new CloudObjectReference());
 		}
 		set 
 		{

@@ -40,7 +40,7 @@ public class AutoExpander : MonoBehaviour
 				{
 						var count = transform.childCount;
 
-						var iter = count / m_grid.constraintCount;
+						var iter = (count + m_grid.constraintCount - 1) / m_grid.constraintCount;
 
 						var toSize = size * iter;
 
