@@ -169,6 +169,9 @@ public class ChatTests : AppTest
         SocketManager.Instance.IsOnline(me.ProfileId, online => self = online);
         Engine.Tick();
         Assert.True(self);
+        bool? offline = null;
+        SocketManager.Instance.IsOnline(MakeDiver("Cy").ProfileId, online => offline = online);
+        Assert.True(Run(() => offline == false));
 
         // Opening the chat again finds the same group and reads the message
         mini.Tapped();

@@ -204,6 +204,12 @@ public class MiscTests : AppTest
         target.position = new Vector3(0, 10, 0);
         Engine.RunFrames(4);
         Assert.Equal(0.25f, scroll.verticalNormalizedPosition, 3);
+        // Away from the origin the target is read in the scroller's own rect: low in it, so down
+        scroller.transform.position = new Vector3(0, 2000, 0);
+        target.position = new Vector3(0, 1600, 0);
+        scroller.ScrollToRect(target, 0.5f);
+        Engine.RunFrames(2);
+        Assert.Equal(0.15f, scroll.verticalNormalizedPosition, 3);
 
         var canvas = new GameObject("Canvas").AddComponent<Canvas>();
         var expander = new GameObject("Grid").AddComponent<AutoExpander>();
@@ -222,5 +228,12 @@ public class MiscTests : AppTest
         Engine.RunFrames(2);
         // a fifth cell starts a third row
         Assert.Equal(370, ((RectTransform)expander.transform).sizeDelta.y);
+
+        // 100 wide cells on a 1080 wide screen: 10 a row
+        var fitted = new GameObject("Fitted").AddComponent<GridLayoutGroup>();
+        fitted.constraintCount = 3;
+        fitted.gameObject.AddComponent<AutoGridManager>();
+        Engine.RunFrames(3);
+        Assert.Equal(10, fitted.constraintCount);
     }
 }

@@ -110,7 +110,7 @@ public class Server : MonoBehaviour
             if (queryVal == null && pair.EvalType != QueryPair.QueryType.NotEqual)
             {
                 Debug.LogError(pair.Field + " query doesn't have a corresponding ParseObject.");
-                return;
+                continue;
             }
             else
             {
@@ -163,8 +163,7 @@ public class Server : MonoBehaviour
         List<string> results = new List<string>();
         if ( task.IsCanceled || task.IsFaulted )
         {
-            var ae = task.Exception.Flatten();
-            Debug.LogError(objectClass + " query failed with error " + ae.InnerExceptions[0].Message);
+            Debug.LogError(objectClass + " query failed with error " + (task.IsCanceled ? "canceled" : task.Exception.Flatten().InnerExceptions[0].Message));
             if ( callback != null )
             {
                 callback(results);
@@ -348,7 +347,7 @@ public class Server : MonoBehaviour
         List<string> results = new List<string>();
         if ( task.IsFaulted || task.IsCanceled )
         {
-            foreach (var e in task.Exception.InnerExceptions)
+            foreach (var e in (task.Exception ?? new AggregateException()).InnerExceptions)
             {
                 if ((e as ParseException).Code == ParseException.ErrorCode.InvalidSessionToken)
                 {
@@ -417,6 +416,7 @@ public class Server : MonoBehaviour
 
         // Remove from the caches
         m_cachedObjects.Remove(appObject.ServerID);
+        m_syncList.Remove(appObject);
         appObject.ServerID = string.Empty;
         appObject.Registered = false;
         appObject.Dirty = false;
@@ -450,8 +450,8 @@ public class Server : MonoBehaviour
 
         if (task.IsFaulted || task.IsCanceled)
         {
-            AggregateException ae = task.Exception.Flatten();
-            Debug.LogError(appObject.ServerClassName + " Syncing to server failed on ID '" + pObj.ObjectId + "' " + ae.InnerExceptions[0].Message);
+            Debug.LogError(appObject.ServerClassName + " Syncing to server failed on ID '" + pObj.ObjectId + "' " + (task.IsCanceled ? "canceled" : task.Exception.Flatten().InnerExceptions[0].Message));
+            appObject.Syncing = false;
             if (cb != null)
             {
                 cb(appObject, true);
@@ -502,6 +502,7 @@ public class Server : MonoBehaviour
                 if (objRef == null) // If none, create a new one
                 {
                     objRef = new CloudObjectReference(serverSubObj.ObjectId, serverSubObj);
+                    appObject.Set(key, objRef);
                 }
                 else // Update the existing one
                 {
@@ -602,6 +603,7 @@ public class Server : MonoBehaviour
                             else
                             {
                                 Debug.LogError("Server error trying to sync object of type " + objRef.AppObject.ServerClassName + ". With id " + objRef.ServerID);
+                                objRef.ServerObject = ParseObject.CreateWithoutData(objRef.AppObject.ServerClassName, objRef.ServerID); // keep the link as it is
                                 var data = new Dictionary<string,string>();
                                 data.Add(appObject.ServerClassName, objRef.ServerID);
                                 ParseAnalytics.TrackEventAsync("Error retrieving object", data);
@@ -679,7 +681,10 @@ public class Server : MonoBehaviour
         {
             AggregateException ae = objTask.Exception.Flatten();
             Debug.LogError(appObject.ServerClassName + " Syncing to server failed on ID '" + serverObject.ObjectId + "' " + ae.InnerExceptions[0].Message);
-                
+            if (!isNew && ae.InnerExceptions[0] is ParseException && (ae.InnerExceptions[0] as ParseException).Code == ParseException.ErrorCode.ConnectionFailed)
+            {
+                appObject.Dirty = true; // not saved: the next Update tries again
+            }
         }
         else
         {
@@ -752,7 +757,7 @@ public class Server : MonoBehaviour
 
                 if (task.IsFaulted || task.IsCanceled)
                 {
-                    foreach (var e in task.Exception.InnerExceptions)
+                    foreach (var e in (task.Exception ?? new AggregateException()).InnerExceptions)
                     {
                         if ((e as ParseException).Code == ParseException.ErrorCode.InvalidSessionToken)
                         {
@@ -791,7 +796,7 @@ public class Server : MonoBehaviour
 
                 if (task.IsFaulted || task.IsCanceled)
                 {
-                    foreach (var e in task.Exception.InnerExceptions)
+                    foreach (var e in (task.Exception ?? new AggregateException()).InnerExceptions)
                     {
                         if ((e as ParseException).Code != ParseException.ErrorCode.ObjectNotFound)
                         {
@@ -851,7 +856,7 @@ public class Server : MonoBehaviour
             Debug.LogError(syncdObject.GetType().ToString() + " has a circular reference!!");
         }
         // Jam it in our list
-        m_syncList.Add(syncdObject, pObj);
+        m_syncList[syncdObject] = pObj;
         if (!m_cachedObjects.ContainsKey(pObj.ObjectId))
         {
             m_cachedObjects.Add(pObj.ObjectId, pObj);

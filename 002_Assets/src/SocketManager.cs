@@ -11,6 +11,7 @@ public class SocketManager : MonoBehaviour
     #endregion
 
     public string AppKey = string.Empty;
+    public float PingTimeout = 5.0f;
 
     #region Public Events
     public event EventHandler OnNewMessage;
@@ -38,6 +39,10 @@ public class SocketManager : MonoBehaviour
 
     void OnDestroy()
     {
+        if (CloudUser.InstanceSDK != null)
+        {
+            CloudUser.InstanceSDK.OnUserStatusChanged -= HandleOnUserStatusChanged;
+        }
         if (m_client != null)
         {
             m_client.Disconnect();
@@ -212,6 +217,12 @@ public class SocketManager : MonoBehaviour
             yield break;
         }
 
+        // No answer in time: offline, unless a newer ping waits for this user
+        yield return new WaitForSeconds(PingTimeout);
+        if (m_pingTable.ContainsKey(id) && m_pingTable[id] == cb)
+        {
+            IsOnlineResponse(id, false);
+        }
     }
 
     #endregion

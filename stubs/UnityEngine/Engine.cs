@@ -287,7 +287,7 @@ namespace UnityEngine
             }
             if (!b.gameObject.Live)
             {
-                b.StopCoroutines();
+                b.StopAllCoroutines();
             }
         }
 
@@ -300,7 +300,7 @@ namespace UnityEngine
                     b.m_on = false;
                     Send(b, "OnDisable");
                 }
-                b.StopCoroutines();
+                b.StopAllCoroutines();
                 if (b.m_awoken)
                 {
                     Send(b, "OnDestroy");

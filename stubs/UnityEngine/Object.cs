@@ -345,7 +345,7 @@ namespace UnityEngine
             return Engine.StartCoroutine(this, routine);
         }
 
-        internal void StopCoroutines()
+        public void StopAllCoroutines()
         {
             foreach (Coroutine c in m_routines.ToArray())
             {
@@ -375,6 +375,12 @@ namespace UnityEngine
         {
             get { return m_parent is null ? m_localPosition : m_parent.position + m_localPosition; }
             set { m_localPosition = m_parent is null ? value : value - m_parent.position; }
+        }
+
+        // Positions here have no scale or rotation: a world point less this transform's position
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            return point - position;
         }
 
         public Vector3 localScale

@@ -120,7 +120,7 @@ public class UILoginState : UIState
         {
             return false;
         }
-        if (UsernameField.text.IndexOf('.') == (UsernameField.text.Length - 1))
+        if (UsernameField.text.LastIndexOf('.') == (UsernameField.text.Length - 1))
         {
             return false;
         }

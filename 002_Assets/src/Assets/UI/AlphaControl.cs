@@ -18,12 +18,14 @@ public class AlphaControl : MonoBehaviour {
     public void FadeOut()
     {
         m_fadeIn = false;
+        StopAllCoroutines();
         StartCoroutine(DoFade());
     }
 
     public void FadeIn()
     {
         m_fadeIn = true;
+        StopAllCoroutines();
         StartCoroutine(DoFade());
     }
 

@@ -40,6 +40,7 @@ public class ExpandingTextInput : MonoBehaviour {
 			if (PanelToExpand != null)
 				PanelToExpand.localPosition = new Vector3(PanelToExpand.localPosition.x, 0, PanelToExpand.localPosition.z);
 			string finalMessage = KeyboardInstance.text;
+			var keyboard = KeyboardInstance;
 			KeyboardInstance.active = false;
 			KeyboardInstance = null;
 			MainTextField.text = finalMessage;
@@ -53,7 +54,7 @@ public class ExpandingTextInput : MonoBehaviour {
 
 			if (OnKeyboardClosed != null)
 			{
-				OnKeyboardClosed(KeyboardInstance, EventArgs.Empty);
+				OnKeyboardClosed(keyboard, EventArgs.Empty);
 			}
 		}
 		else 

@@ -16,6 +16,7 @@ public class AutoGridManager : MonoBehaviour {
     private float desiredWidth = 10;
 
 	void Start () {
+        StartCoroutine(DelayedStart());
 	}
 
     private IEnumerator DelayedStart()

@@ -21,7 +21,7 @@ public class SmoothScroller : MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
         if (m_destination == null) return;
-        float position = Rect.PointToNormalized((transform as RectTransform).rect, m_destination.position).y;
+        float position = Rect.PointToNormalized((transform as RectTransform).rect, transform.InverseTransformPoint(m_destination.position)).y;
         
         if (position > m_position)
         {

@@ -176,7 +176,7 @@ public class MultiPartLogin : UIState {
 		{
 			return false;
 		}
-		if(m_usernameField.text.IndexOf('.') == m_usernameField.text.Length - 1) 
+		if(m_usernameField.text.LastIndexOf('.') == m_usernameField.text.Length - 1) 
 		{
 			return false;
 		}

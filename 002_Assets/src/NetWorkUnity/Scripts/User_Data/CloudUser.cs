@@ -137,7 +137,7 @@ public abstract class CloudUser : MonoBehaviour
         
         if (task.IsCanceled || task.IsFaulted)
         {
-            foreach (var e in task.Exception.InnerExceptions)
+            foreach (var e in (task.Exception ?? new AggregateException()).InnerExceptions)
             {
                 if (e is ParseException)
                 {
