@@ -222,12 +222,12 @@ public class MiscTests : AppTest
             new GameObject("Cell" + i).transform.SetParent(expander.transform);
         }
         Engine.RunFrames(2);
-        // 4 cells, 2 a row: 2 rows of 100, the padding and a spacing for each cell
-        Assert.Equal(260, ((RectTransform)expander.transform).sizeDelta.y);
+        // 4 cells, 2 a row: 2 rows of 100, the padding and a spacing for each row
+        Assert.Equal(240, ((RectTransform)expander.transform).sizeDelta.y);
         new GameObject("Cell4").transform.SetParent(expander.transform);
         Engine.RunFrames(2);
         // a fifth cell starts a third row
-        Assert.Equal(370, ((RectTransform)expander.transform).sizeDelta.y);
+        Assert.Equal(350, ((RectTransform)expander.transform).sizeDelta.y);
 
         // 100 wide cells on a 1080 wide screen: 10 a row
         var fitted = new GameObject("Fitted").AddComponent<GridLayoutGroup>();

@@ -81,7 +81,7 @@ public class User : CloudUser
             maxWait--;
         }
 
-        if(maxWait < 1)
+        if(maxWait < 1 && Input.location.status == LocationServiceStatus.Initializing)
         {
             Debug.LogError("GPS timed out waiting to initialize!");
             yield break;

@@ -21,6 +21,11 @@ public class FeedbackScreen : UIState
 	private void FeedbackSubmitted (SyncObject appObject, bool failed)
 	{
 		IsLoading = false;
+		if (failed)
+		{
+			AndroidMessage.Create("Feedback Not Sent", "We couldn't send your feedback, please try again.");
+			return;
+		}
 		AndroidMessage.Create("Feedback Sent", "Thank you for your feedback, rest assured we read every piece of feedback we receive!");
 		Manager.Pop ();
 	}

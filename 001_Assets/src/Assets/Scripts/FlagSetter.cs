@@ -26,7 +26,7 @@ public class FlagSetter : MonoBehaviour
 	{
 		if (m_currentFlag == -1)
 		{
-			CurrentFlag = 173;
+			CurrentFlag = DefaultFlag;
 		}
 	}
 	

@@ -30,7 +30,7 @@ public class IAPMenu : UIState
 		{
 			if (SaveSystem.KeyExists("LastSale"))
 			{
-				if (DateTime.Parse(SaveSystem.GetString("LastSale", string.Empty)).Day != DateTime.Today.Day)
+				if (DateTime.Parse(SaveSystem.GetString("LastSale", string.Empty)).Date != DateTime.Today)
 				{
 					StartCoroutine(OpenSaleInSeconds(.1f));
 				}

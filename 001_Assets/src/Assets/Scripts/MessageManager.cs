@@ -88,6 +88,10 @@ public class MessageManager : MonoBehaviour
         var unread = new List<string>();
         var newGroups = new List<ChatGroup>();
         m_pendingQueries = KnownGroups.Count;
+        if (m_pendingQueries == 0)
+        {
+            UnreadSenders = unread; // no chats: nobody's messages are unread
+        }
         if (m_pendingQueries == 0 && OnNoNewMessages != null)
         {
             OnNoNewMessages(this, EventArgs.Empty);

@@ -288,7 +288,7 @@ public class Toolbar : UIManager
                 yield return new WaitForSeconds(0.2f);
                 flashTime -= 0.2f;
             }
-            img.color = Color.yellow;
+            img.color = startColor;
         }
 
     }

@@ -155,6 +155,10 @@ public class MiniProfile : MonoBehaviour
 		{
 			ScheduleIcon.SetActive(false);
 		}
+		else
+		{
+			ScheduleIcon.SetActive(true);
+		}
 			
 		
 		

@@ -46,12 +46,17 @@ public class ChatWindow : UIState {
 
 		if ( Group != null ) {
 			Group.ActiveChatSession = true;
+			m_group.OnMessagesLoaded -= HandleOnMessagesLoaded; // once, if the setter added them already
+			m_group.OnNewMessage -= HandleOnNewMessage;
 			m_group.OnMessagesLoaded += HandleOnMessagesLoaded;
 			m_group.OnNewMessage += HandleOnNewMessage;
 		}
 
 		m_expandableInput = UserText.GetComponentInParent<ExpandingTextInput>( );
 		if ( m_expandableInput ) {
+			m_expandableInput.OnTextSubmitted -= HandleOnTextSubmitted;
+			m_expandableInput.OnKeyboardOpened -= HandleOnKeyboardStateChanged;
+			m_expandableInput.OnKeyboardClosed -= HandleOnKeyboardStateChanged;
 			m_expandableInput.OnTextSubmitted += HandleOnTextSubmitted;
 			m_expandableInput.OnKeyboardOpened += HandleOnKeyboardStateChanged;
 			m_expandableInput.OnKeyboardClosed += HandleOnKeyboardStateChanged;
@@ -260,8 +265,10 @@ public class ChatWindow : UIState {
 	
 	private void AddNode( TextNode userNode )
 	{
-		if ( m_nodeList.ContainsKey( userNode.MessageID ) )
+		if ( m_nodeList.ContainsKey( userNode.MessageID ) ) {
+			Destroy( userNode.gameObject );
 			return;
+		}
 		userNode.transform.SetParent( NodeParent );
 		UserText.text = string.Empty;
 		userNode.transform.localPosition = Vector3.zero;

@@ -27,6 +27,8 @@ public class CitySearchWindow : UIState {
 	{
 		CitySearch.Instance.OnSearchStarted -= HandleOnSearchStarted;
 		CitySearch.Instance.OnSearchEnded -= HandleOnSearchEnded;
+		if ( CitySearch.Instance.Callback == SearchResults )
+			CitySearch.Instance.Callback = null;
 	}
 
 	void HandleOnSearchStarted (object sender, System.EventArgs e)

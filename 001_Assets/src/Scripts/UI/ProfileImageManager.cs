@@ -210,7 +210,7 @@ public class ProfileImageManager : UIState
         }
 
         m_selectedButton = button;
-        if(button.ReferencedProfileImage.ServerID == User.Instance.Profile.ServerID)
+        if(button.ReferencedProfileImage.ServerID == User.Instance.Profile.ProfilePic.ServerID)
         {
             SetAsProfilePicButton.interactable = false;
         }

@@ -70,7 +70,7 @@ public class ImageCropper : UIState
 	
 		private void OnGUI()
 		{
-				if (!m_cropImage)
+				if (!m_cropImage || CroppedImage != null) // OnGUI runs more than once a frame: crop once
 				{
 						return;
 				}

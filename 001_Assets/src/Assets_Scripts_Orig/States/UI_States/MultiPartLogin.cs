@@ -127,6 +127,11 @@ public class MultiPartLogin : UIState {
 	void LoginCallback(SyncObject appObject, bool failed) 
 	{
 		IsLoading = false;
+		if(failed) 
+		{
+			PasswordOKButton.image.color = Color.red;
+			return;
+		}
 		
 		m_currentPanel = 2;
 		var state = m_panels[1].gameObject.GetComponent<LocalizedTextState>();

@@ -22,6 +22,7 @@ public class NeedUsersScreen : UIState {
 		{
 			m_textState = 0;
 			m_bottomState.ChangeState(0);
+			CreateAccountButton.gameObject.SetActive(true);
 		}
 		else 
 		{

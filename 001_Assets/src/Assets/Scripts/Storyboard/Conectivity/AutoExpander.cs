@@ -48,12 +48,12 @@ public class AutoExpander : MonoBehaviour
 
 						if (ExpandHorizontally)
 						{
-								toSize += count * m_grid.spacing.x;
+								toSize += iter * m_grid.spacing.x;
 								(m_grid.transform as RectTransform).SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, toSize);
 						}
 						else
 						{
-								toSize += count * m_grid.spacing.y;
+								toSize += iter * m_grid.spacing.y;
 								(m_grid.transform as RectTransform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, toSize);
 						}
 				}
