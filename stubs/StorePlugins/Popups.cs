@@ -7,7 +7,7 @@ public enum AndroidDialogResult
 {
     YES,
     NO,
-    REMIND,
+    REMIND
 }
 
 public enum IOSDialogResult
