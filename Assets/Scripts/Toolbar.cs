@@ -419,7 +419,7 @@ public class Toolbar : UIManager
 
     void IOSResult(IOSDialogResult result)
     {
-        if(result == IOSDialogResult.RESULT_OK)
+        if(result == IOSDialogResult.YES)
         {
             m_dialogCB();
         }

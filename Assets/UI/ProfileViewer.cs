@@ -589,7 +589,7 @@ public class ProfileViewer : UIState
 
     private void iosHideResult(IOSDialogResult result)
     {
-        if(result == IOSDialogResult.YesButton)
+        if(result == IOSDialogResult.YES)
         {
             DoHide();
             PopFromStack();
@@ -640,7 +640,7 @@ public class ProfileViewer : UIState
 
     private void AndroidReportResult(AndroidDialogResult result)
     {
-        ReportConfirmation(result == AndroidDialogResult.YES ? IOSDialogResult.YesButton : IOSDialogResult.NO);
+        ReportConfirmation(result == AndroidDialogResult.YES ? IOSDialogResult.YES : IOSDialogResult.NO);
     }
 
     private void ReportConfirmation(IOSDialogResult result)
@@ -648,7 +648,7 @@ public class ProfileViewer : UIState
         ReportedUserPacket packet = new ReportedUserPacket(CurrentProfile);
         packet.Register();
 
-        if(result == IOSDialogResult.YesButton)
+        if(result == IOSDialogResult.YES)
         {            
             Interaction oldInteraction = InteractionHelper.Instance.LookupInteraction(CurrentProfile);
             if(oldInteraction == null || !oldInteraction.Blocked)

@@ -14,9 +14,7 @@ public enum IOSDialogResult
 {
     YES,
     NO,
-    REMIND,
-    RESULT_OK = YES, // positive answers are one value
-    YesButton = YES
+    REMIND
 }
 
 // Stand-in only: the shared part of the Android popups.

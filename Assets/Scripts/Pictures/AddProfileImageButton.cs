@@ -102,7 +102,7 @@ public class AddProfileImageButton : MonoBehaviour
 
     void PopupComplete(IOSDialogResult result)
     {
-        if(result == IOSDialogResult.RESULT_OK)
+        if(result == IOSDialogResult.YES)
         {
             ISN_Singleton<IOSCamera>.instance.GetImageFromCamera();
         }
