@@ -109,7 +109,7 @@ public class DIVRCard : PublicUserData
 
 	public int CertLevel
 	{
-		get { return (int)Get("CertLevel", (int)1); }
+		get { return (int)Get("CertLevel", 1); }
 		set { Set("CertLevel", value); }
 	}
 

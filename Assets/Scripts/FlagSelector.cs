@@ -17,7 +17,7 @@ public class FlagSelector : UIState
 		base.OnUnsupressed ();
 		for (int i = 0; i < Toolbar.Instance.FirstScubaFlag; ++i)
 		{
-			var flag = Instantiate(PickableFlagPrefab) as FlagSetter;
+			var flag = Instantiate(PickableFlagPrefab);
 			flag.transform.SetParent(FlagGrid.transform);
 			flag.transform.localScale = Vector3.one;
 			flag.transform.localPosition = Vector3.zero;

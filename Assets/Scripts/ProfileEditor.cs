@@ -236,7 +236,7 @@ public class ProfileEditor : UIState
 	public void SelectFlagsClicked()
 	{
 		m_presaving = true;
-		Manager.Push (SelectFlagsPrefab as UIState);
+		Manager.Push (SelectFlagsPrefab);
 	}
 
 	public void VerifyFriend(bool makeUserWait)

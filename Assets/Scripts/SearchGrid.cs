@@ -389,7 +389,7 @@ public class SearchGrid : UIState {
 		int countNeedToUnlockl = ParseConfig.CurrentConfig.Get<int>("AreaUnlockProfiles");
 		if (CurrentSearch == SearchType.Local && ids.Count < countNeedToUnlockl) {
 			if (m_needUsersUI == null) {
-				m_needUsersUI = (NeedUsersScreen)GameObject.Instantiate(NeedUsersPrefab);
+				m_needUsersUI = GameObject.Instantiate(NeedUsersPrefab);
 			}
 			m_needUsersUI.Supressed = false;
 
@@ -438,7 +438,7 @@ public class SearchGrid : UIState {
 
 	IEnumerator DoLoadProfilesSlowly(int newProfileCount, List<string> ids) {
 		for (int i=0;i<newProfileCount;i++) {
-			MiniProfile profile = (MiniProfile) GameObject.Instantiate(MiniProfilePrefab);
+			MiniProfile profile = GameObject.Instantiate(MiniProfilePrefab);
 			profile.transform.SetParent(GridWindow);
 			profile.transform.localScale = Vector3.one;
 			profile.transform.localPosition = Vector3.zero;

@@ -127,7 +127,7 @@ public class ProfileViewer : UIState
         LocalizedTextState state = CertificationText.GetComponent<LocalizedTextState>();
         if(state)
         {
-            state.ChangeState((int)user.CertLevel);
+            state.ChangeState(user.CertLevel);
         }
 
         if(user.DiveCount != 0)
