@@ -386,18 +386,18 @@ public class SearchGrid : UIState {
 			}
 		}
 
-		int countNeedToUnlockl = ParseConfig.CurrentConfig.Get<int>("AreaUnlockProfiles");
-		if (CurrentSearch == SearchType.Local && ids.Count < countNeedToUnlockl) {
+		int countNeedToUnlock = ParseConfig.CurrentConfig.Get<int>("AreaUnlockProfiles");
+		if (CurrentSearch == SearchType.Local && ids.Count < countNeedToUnlock) {
 			if (m_needUsersUI == null) {
 				m_needUsersUI = GameObject.Instantiate(NeedUsersPrefab);
 			}
 			m_needUsersUI.Supressed = false;
 
-			m_needUsersUI.UsersNeeded = countNeedToUnlockl - ids.Count;
+			m_needUsersUI.UsersNeeded = countNeedToUnlock - ids.Count;
 
 			if (!User.Instance.Verified && User.Instance.Anonymous != null) {
 				User.Instance.Anonymous.AreaLocked = true;
-				User.Instance.Anonymous.UsersLeft = countNeedToUnlockl - ids.Count;
+				User.Instance.Anonymous.UsersLeft = countNeedToUnlock - ids.Count;
 				User.Instance.Anonymous.Dirty = true;
 			}
 			return;

@@ -205,11 +205,11 @@ public class Server : MonoBehaviour
         StartCoroutine(DoRunLocationQuery(objectType, fieldName, inProximityTo, maxDistance, restrictions, resultsLimit,  callback));
     }
 
-    private IEnumerator DoRunLocationQuery(string objectType, string fieldName, CloudGeoPoint proxmity, double maxDistance, QueryPair[] restrictions, int resultsLimit, QueryCompleteCallback callback)
+    private IEnumerator DoRunLocationQuery(string objectType, string fieldName, CloudGeoPoint proximity, double maxDistance, QueryPair[] restrictions, int resultsLimit, QueryCompleteCallback callback)
     {
         List<string> results = new List<string>();
 
-        var query = ParseObject.GetQuery(objectType).WhereWithinDistance(fieldName, proxmity.ToParse(), ParseGeoDistance.FromMiles(maxDistance));
+        var query = ParseObject.GetQuery(objectType).WhereWithinDistance(fieldName, proximity.ToParse(), ParseGeoDistance.FromMiles(maxDistance));
         query = query.Limit(resultsLimit);
         ApplyQueryPairs(restrictions, ref query);
 

@@ -36,10 +36,10 @@ public class LocalizedTextState : MonoBehaviour
             return;
         }
 
-        StartCoroutine(DoTransitiom(newState));
+        StartCoroutine(DoTransition(newState));
     }
 
-    private IEnumerator DoTransitiom(int newState)
+    private IEnumerator DoTransition(int newState)
     {
         Text myLabel = GetComponent<Text>();
         myLabel.CrossFadeAlpha(0, FadeTime, false);

@@ -18,7 +18,7 @@ public class TextBackground : MonoBehaviour {
 	// Update is called once per frame
 	void Update () {
         if (m_text == null) return;
-        bool empty = m_text.text != string.Empty;
-        m_group.alpha = empty ? 1 : 0;
+        bool hasText = m_text.text != string.Empty;
+        m_group.alpha = hasText ? 1 : 0;
 	}
 }

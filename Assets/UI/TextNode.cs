@@ -108,10 +108,10 @@ public class TextNode : MonoBehaviour, IComparer<TextNode>
 
             TextField.text = newValue.Trim();
             int lines = (Mathf.CeilToInt(Convert.ToSingle(TextField.text.Length) / 20));
-            char[] allLines = value.ToCharArray();
-            foreach (char line in allLines)
+            char[] characters = value.ToCharArray();
+            foreach (char character in characters)
             {
-                if (line == '\n' || line == '\r')
+                if (character == '\n' || character == '\r')
                 {
                     lines += 1;
                 }
