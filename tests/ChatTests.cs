@@ -199,6 +199,7 @@ public class ChatTests : AppTest
         AndroidDialog.Last.Answer(AndroidDialogResult.YES);
         var sender = (ImageSender)Scene.Toolbar.CurrentState;
         Assert.Equal(40, sender.Image.width);
+        window.Group = window.Group; // reloads: the load ends after the send
         sender.ConfirmSend();
         Assert.Same(window, Scene.Toolbar.CurrentState);
         Assert.Equal(260, window.Padding); // 90 more for the ad, once
@@ -210,7 +211,7 @@ public class ChatTests : AppTest
         Assert.Equal(40, downloaded.width);
         Assert.Equal(30, downloaded.height);
         Assert.Equal(Color.cyan, downloaded.GetPixels()[0]);
-        Assert.NotNull(Nodes(window).Single().Image);
+        Assert.True(Nodes(window).Single().Image != null); // the engine's != also sees a destroyed texture
 
         // Save the chat for a token
         window.SaveMessageButton.UseTokenClicked();

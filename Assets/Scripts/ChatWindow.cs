@@ -214,6 +214,8 @@ public class ChatWindow : UIState {
 	/// <param name="monitoredPacket">Monitored packet.</param>
 	public void AddImageFromSelf( Texture2D image, MessagePacket monitoredPacket )
 	{
+		if ( m_nodeList.ContainsKey( monitoredPacket.MessageID ) )
+			return;
 		var nextN = Instantiate<TextNode>( UserTextNode );
 		nextN.Image = image;
 		nextN.TrackPacket( monitoredPacket );
